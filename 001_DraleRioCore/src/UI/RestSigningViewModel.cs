@@ -423,6 +423,43 @@ public sealed class RestSigningViewModel : ViewModelBase
         RefreshSessionState();
     }
 
+    /// <summary>
+    /// The PIN step's primary action. A Hello-protected session is unlocked first and the policy
+    /// is loaded if the lock kept it back; then a PIN-only credential or a fresh session window
+    /// signs with the PIN alone, and otherwise an SMS code is requested and the Code step shown.
+    /// </summary>
+    public async System.Threading.Tasks.Task ContinueAsync(System.Threading.CancellationToken ct = default)
+    {
+        if (!CanContinue) return;
+        ErrorMessage = "";
+        if (_unlocker?.SessionLocked == true)
+        {
+            IsBusy = true;
+            bool unlocked;
+            try { unlocked = await _unlocker.UnlockSessionAsync(ct).ConfigureAwait(true); }
+            finally { IsBusy = false; }
+            if (!unlocked)
+            {
+                ErrorMessage = Localizer.L("rest.sign.helloFailed");
+                return;
+            }
+        }
+        if (!_policyLoaded)
+        {
+            IsBusy = true;
+            try { await LoadPolicyAsync(ct).ConfigureAwait(true); }
+            finally { IsBusy = false; }
+        }
+
+        if (!ShowSms || SessionFresh)
+        {
+            await AuthorizeAsync(ct).ConfigureAwait(true);
+            return;
+        }
+        await RequestSmsAsync(ct).ConfigureAwait(true);
+        if (SmsRequestedAt is not null) Step = RestSigningStep.Code;
+    }
+
     public async System.Threading.Tasks.Task AuthorizeAsync(System.Threading.CancellationToken ct = default)
     {
         if (!CanAuthorize) return;

@@ -1,0 +1,96 @@
+/*
+ * The main window's and the welcome screen's state: status lines from the certificate and account,
+ * the start-at-login switch written through and reverted on failure, and the close-action and
+ * language choices kept in the preferences.
+ */
+using DraleRio.Core.UI;
+
+namespace DraleRio.Core.Tests;
+
+public class ViewModelTests
+{
+    public ViewModelTests() => Localizer.Language = AppLanguage.English;
+
+    private sealed class FakeStartup : IStartupRegistry
+    {
+        public bool IsRegistered { get; set; }
+        public bool Fail { get; set; }
+        public void Register() { if (Fail) throw new InvalidOperationException("registry denied"); IsRegistered = true; }
+        public void Unregister() { if (Fail) throw new InvalidOperationException("registry denied"); IsRegistered = false; }
+    }
+
+    private sealed class FakePrefs : IAppPreferences
+    {
+        public CloseAction? CloseAction { get; set; }
+        public AppLanguage? Language { get; set; }
+        public string? AcceptedTermsVersion { get; set; }
+        public string? RequiredUpdateVersion { get; set; }
+    }
+
+    [Fact]
+    public void StatusLinesFollowTheCertificateAndTheAccount()
+    {
+        var vm = new MainViewModel(new FakeStartup(), new FakePrefs());
+        Assert.True(vm.ShowLogIn);
+        Assert.Equal(Localizer.L("status.noCertificate"), vm.CertificateStatus);
+
+        vm.SetCertificates([], accountEmail: "ana@example.test");
+        Assert.True(vm.NeedsCertificate);
+        Assert.Equal(Localizer.L("status.noCertificateChosen"), vm.CertificateStatus);
+        Assert.Equal(Localizer.L("status.account", "ana@example.test"), vm.AccountStatus);
+
+        vm.SetCertificates(["ana"], " ");
+        Assert.True(vm.HasCertificate && vm.CanLogOut && !vm.ShowLogIn && !vm.IsSignedIn);
+        Assert.Equal(Localizer.L("status.certificate", "ana"), vm.CertificateStatus);
+    }
+
+    [Fact]
+    public void StartAtLoginIsWrittenThroughAndRevertedOnFailure()
+    {
+        var startup = new FakeStartup();
+        var main = new MainViewModel(startup, new FakePrefs());
+        main.StartAtLogin = true;
+        Assert.True(startup.IsRegistered);
+
+        startup.Fail = true;
+        var welcome = new WelcomeViewModel(startup);
+        var raised = new List<string?>();
+        welcome.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        welcome.StartAtLogin = false;
+        Assert.True(welcome.StartAtLogin);
+        Assert.Equal("registry denied", welcome.ErrorMessage);
+        Assert.Equal(2, raised.Count(n => n == nameof(WelcomeViewModel.StartAtLogin)));
+
+        main.StartAtLogin = false;
+        Assert.True(main.StartAtLogin);
+        Assert.Equal("registry denied", main.ErrorMessage);
+    }
+
+    [Fact]
+    public void CloseActionAndLanguageChoicesAreKeptInThePreferences()
+    {
+        var prefs = new FakePrefs();
+        var vm = new MainViewModel(new FakeStartup(), prefs);
+        Assert.False(vm.CloseActionChosen);
+        Assert.True(vm.CloseMinimizesToTray);
+
+        vm.CloseMinimizesToTray = true;
+        Assert.Equal(CloseAction.MinimizeToTray, prefs.CloseAction);
+        vm.CloseExits = false;
+        Assert.Equal(CloseAction.MinimizeToTray, prefs.CloseAction);
+        vm.CloseExits = true;
+        Assert.Equal(CloseAction.Exit, prefs.CloseAction);
+
+        try
+        {
+            vm.LanguageIsRomanian = true;
+            Assert.Equal(AppLanguage.Romanian, prefs.Language);
+            Assert.Equal(AppLanguage.Romanian, Localizer.Language);
+            Assert.Equal("Niciun certificat instalat", vm.CertificateStatus);
+            vm.LanguageIsSystem = true;
+            Assert.Null(prefs.Language);
+            Assert.True(vm.LanguageIsSystem);
+        }
+        finally { Localizer.Language = AppLanguage.English; }
+    }
+}
