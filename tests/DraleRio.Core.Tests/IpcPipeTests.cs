@@ -62,13 +62,22 @@ public sealed class IpcPipeTests : IDisposable
         return server.RunAsync(_cts.Token);
     }
 
+    /// <summary>Sends one line and reads the answer. On Unix a client can land on the previous
+    /// pipe instance just before it closes and is reset unserved, so the exchange is tried again.</summary>
     private async Task<JsonElement> Ask(string line)
     {
-        using var client = await Connect();
-        await client.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));
-        using var reader = new StreamReader(client);
-        var answer = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
-        return JsonDocument.Parse(answer!).RootElement.Clone();
+        for (int attempt = 0; ; attempt++)
+        {
+            try
+            {
+                using var client = await Connect();
+                await client.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"));
+                using var reader = new StreamReader(client);
+                var answer = await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10));
+                return JsonDocument.Parse(answer!).RootElement.Clone();
+            }
+            catch (IOException) when (attempt < 20) { await Task.Delay(100); }
+        }
     }
 
     /// <summary>Connects, retrying while the server sets up its next pipe instance.</summary>
