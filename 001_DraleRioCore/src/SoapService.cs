@@ -33,10 +33,11 @@ public sealed class SoapService
         _apiToken = apiToken ?? "";
     }
 
-    /// <summary>Has the provider send a one-time code by SMS to the user's phone.</summary>
-    public Task RequestOtpCodeRawAsync(string username, string pin, int validitySeconds, CancellationToken ct = default)
+    /// <summary>Has the provider send a one-time code by SMS to the user's phone; another may be
+    /// requested once <paramref name="cooldownSeconds"/> have passed.</summary>
+    public Task RequestOtpCodeRawAsync(string username, string pin, int cooldownSeconds, CancellationToken ct = default)
         => CallAsync("RequestOtpCode", ct,
-            ("username", username), ("pin", pin), ("validitySeconds", validitySeconds.ToString()));
+            ("username", username), ("pin", pin), ("cooldownSeconds", cooldownSeconds.ToString()));
 
     /// <summary>Signs a precomputed hash with the user's key; returns the raw signature.</summary>
     public async Task<byte[]> SignHashRawAsync(string username, string pin, string otp, byte[] hash,
