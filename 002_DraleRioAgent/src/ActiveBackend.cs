@@ -45,9 +45,9 @@ internal static class ActiveBackend
         IPersistentOtpStore otpStore)
         => new RestSigningCoordinator(
             app,
-            rest: () => host().Rest,
-            sessions: () => host().SessionStore,
-            resolveContainer: container => host().Store.DisplayName(container));
+            restAccessor: () => host().Rest,
+            sessionAccessor: () => host().SessionStore,
+            displayNameResolver: container => host().Store.DisplayName(container));
 
     /// <summary>Tray "Adaugă certificat": sign in / import a cert (same flow as the window's Sign in on this device button).</summary>
     public static async Task ImportAsync(
@@ -78,7 +78,7 @@ internal static class ActiveBackend
             vm,
             owner,
             pinVault,
-            remember: host.Store.ListContainers().Count > 0,
+            hasCertificate: host.Store.ListContainers().Count > 0,
             showError: showError);
 
         // Only a completed import sets ImportedContainer; otherwise installation and telemetry are

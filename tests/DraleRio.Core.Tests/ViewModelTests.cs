@@ -3,6 +3,8 @@
  * the start-at-login switch written through and reverted on failure, and the close-action and
  * language choices kept in the preferences.
  */
+using DraleRio.Core.Rest;
+using DraleRio.Core.Security;
 using DraleRio.Core.UI;
 
 namespace DraleRio.Core.Tests;
@@ -92,5 +94,50 @@ public class ViewModelTests
             Assert.True(vm.LanguageIsSystem);
         }
         finally { Localizer.Language = AppLanguage.English; }
+    }
+
+    [Fact]
+    public void AboutAndCertificateDetailsShowTheirLines()
+    {
+        Assert.Equal("Version 1.2.3", new AboutViewModel("1.2.3", "api.example.test").VersionText);
+
+        var info = new CertificateInfo("ana", "Ana", "CN=Ana", "CN=CA", "0A1B", DateTimeOffset.UtcNow.AddYears(-2),
+            DateTimeOffset.UtcNow.AddDays(-1), 2048, "1.2.840.113549.1.1.11", "sha256RSA", "1.2.840.113549.1.1.1", "A1B2C3");
+        var details = new CertInfoViewModel(info);
+        Assert.EndsWith(Localizer.L("certinfo.expiredSuffix"), details.ValidityText);
+        Assert.Equal("2048 bit", details.KeySizeText);
+        Assert.Equal("sha256RSA (1.2.840.113549.1.1.11)", details.SignatureAlgorithmText);
+        Assert.Equal("A1:B2:C3", details.FingerprintText);
+        Assert.Equal("", new CertInfoViewModel(info with { KeySizeBits = 0 }).KeySizeText);
+    }
+
+    private sealed class RefusingUnlocker : ISigningUnlocker
+    {
+        public bool SessionLocked => true;
+        public Task<bool> UnlockSessionAsync(CancellationToken ct = default) => Task.FromResult(false);
+    }
+
+    [Fact]
+    public async Task SigningStaysOnThePinStepWhenTheLockedSessionIsNotUnlocked()
+    {
+        var rest = new RestService(new HttpClient(new StubHandler(_ => throw new InvalidOperationException("no request expected"))),
+            new EmptySessions(), "http://127.0.0.1:9/", "http://127.0.0.1:9/");
+        var vm = new RestSigningViewModel(rest, "cred", "ana", new byte[32], "2.16.840.1.101.3.4.2.1", unlocker: new RefusingUnlocker());
+        await vm.InitializeAsync();
+
+        vm.Pin = "1234";
+        await vm.ContinueAsync();
+
+        Assert.Equal(Localizer.L("rest.sign.helloFailed"), vm.ErrorMessage);
+        Assert.True(vm.IsPinStep);
+        Assert.False(vm.IsBusy);
+    }
+
+    private sealed class EmptySessions : IRemoteSessionStore
+    {
+        public RemoteSession? Load() => null;
+        public void Save(RemoteSession session) { }
+        public Task SaveAsync(RemoteSession session, SessionPersistence persistence, CancellationToken ct = default) => Task.CompletedTask;
+        public void UpdateRefreshToken(string refreshToken) { }
     }
 }

@@ -193,9 +193,8 @@ internal static class RestCertImportFlow
             Localizer.L("rest.staySignedIn.heading"),
             Localizer.L("rest.staySignedIn.bodyHello"),
             Localizer.L("rest.staySignedIn.confirm"),
-            declineText: Localizer.L("rest.staySignedIn.decline"),
-            singleLine: true,
-            dialogWidth: 420);
+            cancelText: Localizer.L("rest.staySignedIn.decline"),
+            width: 420);
         // Declining also gives ForThisRun; only an explicit confirm keeps the session until
         // automatic sign-out.
         return keep ? SessionPersistence.UntilAutomaticSignout : SessionPersistence.ForThisRun;

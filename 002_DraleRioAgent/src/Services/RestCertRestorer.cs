@@ -86,9 +86,9 @@ internal sealed class RestCertRestorer
         }
         catch (RestException ex)
         {
-            // Only an authentication failure discards the saved session; other REST errors keep it
-            // for the next start.
-            if (ex.Kind == RestException.RestErrorKind.AuthenticationFailed)
+            // Only an expired session (its refresh token refused) discards the saved session; other
+            // REST errors keep it for the next start.
+            if (ex.Kind == RestException.RestErrorKind.SessionExpired)
                 _sessionStore.Clear();
             return 0;
         }

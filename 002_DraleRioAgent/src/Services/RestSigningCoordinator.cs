@@ -64,7 +64,7 @@ public sealed class RestSigningCoordinator : ISigningCoordinator
                     rest, session.CredentialID, container, hashBytes, hashOid, caller,
                     displayName: displayName,
                     unlocker: unlocker,
-                    accountName: string.IsNullOrWhiteSpace(session.Email) ? null : session.Email,
+                    sessionEmail: string.IsNullOrWhiteSpace(session.Email) ? null : session.Email,
                     log: SigningLog);
 
                 SigningLog($"--- sign request from {caller?.ProcessName ?? "<unknown caller>"} ({hashAlg})");

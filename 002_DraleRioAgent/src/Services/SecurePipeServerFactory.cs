@@ -4,6 +4,7 @@
  * instance, runs in byte mode with asynchronous I/O, and has a handle that child processes do not
  * inherit.
  */
+using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
 
