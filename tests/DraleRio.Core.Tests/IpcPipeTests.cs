@@ -37,27 +37,25 @@ public sealed class IpcPipeTests : IDisposable
     /// <summary>Signs by reversing the hash, refuses a hash of zeros, and waits for cancellation on a hash of ones.</summary>
     private sealed class TestCoordinator : ISigningCoordinator
     {
-        public IpcCallerInfo? Caller;
+        public TaskCompletionSource Waiting { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
         public async Task<byte[]> RequestSignatureAsync(string container, byte[] hashBytes, string hashAlg, IpcCallerInfo? caller, CancellationToken ct)
         {
-            Caller = caller;
             if (hashBytes.All(b => b == 0)) throw new IpcRequestException("refused by the user");
-            if (hashBytes.All(b => b == 1)) await Task.Delay(Timeout.Infinite, ct);
+            if (hashBytes.All(b => b == 1))
+            {
+                Waiting.TrySetResult();
+                await Task.Delay(Timeout.Infinite, ct);
+            }
             return hashBytes.Reverse().ToArray();
         }
     }
 
-    private sealed class Prefs : IAppPreferences
-    {
-        public CloseAction? CloseAction { get; set; }
-        public AppLanguage? Language { get; set; }
-        public string? AcceptedTermsVersion { get; set; }
-        public string? RequiredUpdateVersion { get; set; }
-    }
+    private readonly TestCoordinator _coordinator = new();
 
     private Task Start(UpdateGate? gate = null)
     {
-        var server = new IpcPipeServer(new AgentIpcHandler(_store, new TestCoordinator(), gate),
+        var server = new IpcPipeServer(new AgentIpcHandler(_store, _coordinator, gate),
             onError: ex => { lock (_errors) _errors.Add(ex); }, pipeName: _pipeName);
         return server.RunAsync(_cts.Token);
     }
@@ -127,7 +125,7 @@ public sealed class IpcPipeTests : IDisposable
     [Fact]
     public async Task SignIsHeldBackWhileTheGateRequiresAnUpdate()
     {
-        var gate = new UpdateGate(new Version(1, 0, 0), new Prefs { RequiredUpdateVersion = "1.2.0" });
+        var gate = new UpdateGate(new Version(1, 0, 0), new TestPrefs { RequiredUpdateVersion = "1.2.0" });
         int blocked = 0;
         gate.Blocked += () => blocked++;
         _ = Start(gate);
@@ -144,7 +142,7 @@ public sealed class IpcPipeTests : IDisposable
     {
         var run = Start();
         var pending = Ask(Sign("ana", [1, 1]));
-        await Task.Delay(300);
+        await _coordinator.Waiting.Task.WaitAsync(TimeSpan.FromSeconds(10));
         _cts.Cancel();
 
         var answer = await pending;

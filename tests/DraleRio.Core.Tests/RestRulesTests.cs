@@ -11,13 +11,6 @@ namespace DraleRio.Core.Tests;
 
 public class RestRulesTests
 {
-    private sealed class NoSessions : IRemoteSessionStore
-    {
-        public RemoteSession? Load() => null;
-        public void Save(RemoteSession session) { }
-        public Task SaveAsync(RemoteSession session, SessionPersistence persistence, CancellationToken ct = default) => Task.CompletedTask;
-        public void UpdateRefreshToken(string refreshToken) { }
-    }
 
     [Fact]
     public void PkceChallengeIsTheBase64UrlSha256OfTheVerifier()
@@ -31,7 +24,7 @@ public class RestRulesTests
     [Fact]
     public void AuthorizationUrlCarriesTheFlowParameters()
     {
-        var rest = new RestService(new HttpClient(), new NoSessions(), "http://127.0.0.1:5080/", "http://127.0.0.1:5080/base/", "client-1");
+        var rest = new RestService(new HttpClient(), new EmptySessions(), "http://127.0.0.1:5080/", "http://127.0.0.1:5080/base/", "client-1");
         var url = rest.BuildAuthorizationUrl("http://localhost:9111", "st", "ch", "ana@example.test");
 
         Assert.Equal("/base/realms/jallelin/protocol/openid-connect/auth", url.AbsolutePath);

@@ -6,6 +6,8 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using DraleRio.Core.Rest;
+using DraleRio.Core.UI;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -44,4 +46,22 @@ public sealed class StubHandler(Func<HttpRequestMessage, HttpResponseMessage> an
 
     public static HttpResponseMessage Text(HttpStatusCode status, string body, string type = "text/xml")
         => new(status) { Content = new StringContent(body, System.Text.Encoding.UTF8, type) };
+}
+
+/// <summary>Preferences kept in memory.</summary>
+public sealed class TestPrefs : IAppPreferences
+{
+    public CloseAction? CloseAction { get; set; }
+    public AppLanguage? Language { get; set; }
+    public string? AcceptedTermsVersion { get; set; }
+    public string? RequiredUpdateVersion { get; set; }
+}
+
+/// <summary>A session store that holds nothing.</summary>
+public sealed class EmptySessions : IRemoteSessionStore
+{
+    public RemoteSession? Load() => null;
+    public void Save(RemoteSession session) { }
+    public Task SaveAsync(RemoteSession session, SessionPersistence persistence, CancellationToken ct = default) => Task.CompletedTask;
+    public void UpdateRefreshToken(string refreshToken) { }
 }

@@ -8,13 +8,6 @@ namespace DraleRio.Core.Tests;
 
 public class UpdateGateTests
 {
-    private sealed class Prefs : IAppPreferences
-    {
-        public CloseAction? CloseAction { get; set; }
-        public AppLanguage? Language { get; set; }
-        public string? AcceptedTermsVersion { get; set; }
-        public string? RequiredUpdateVersion { get; set; }
-    }
 
     private static string Appcast(params (string Version, bool Critical)[] items)
         => "<rss xmlns:sparkle=\"http://www.andymatuschak.org/xml-namespaces/sparkle\"><channel>"
@@ -26,7 +19,7 @@ public class UpdateGateTests
     [Fact]
     public void HighestCriticalItemAboveTheRunningVersionIsRequired()
     {
-        var prefs = new Prefs();
+        var prefs = new TestPrefs();
         var gate = new UpdateGate(new Version(1, 2, 0, 0), prefs);
 
         gate.ApplyAppcast(Appcast(("1.3.0", false), ("1.1.0", true), ("1.2", true)));
@@ -47,7 +40,7 @@ public class UpdateGateTests
     [Fact]
     public void VerdictIsRestoredFromThePreferencesUntilTheRunningVersionReachesIt()
     {
-        var prefs = new Prefs { RequiredUpdateVersion = "2.0.0.0" };
+        var prefs = new TestPrefs { RequiredUpdateVersion = "2.0.0.0" };
         Assert.Equal(new Version(2, 0, 0, 0), new UpdateGate(new Version(1, 0), prefs).RequiredVersion);
 
         var updated = new UpdateGate(new Version(2, 0, 0, 0), prefs);
@@ -58,7 +51,7 @@ public class UpdateGateTests
     [Fact]
     public void TryEnterBlocksWhileRequiredAndChangedFiresOnlyOnAChange()
     {
-        var gate = new UpdateGate(new Version(1, 0), new Prefs());
+        var gate = new UpdateGate(new Version(1, 0), new TestPrefs());
         int blocked = 0, changed = 0;
         gate.Blocked += () => blocked++;
         gate.Changed += () => changed++;

@@ -21,18 +21,10 @@ public class ViewModelTests
         public void Unregister() { if (Fail) throw new InvalidOperationException("registry denied"); IsRegistered = false; }
     }
 
-    private sealed class FakePrefs : IAppPreferences
-    {
-        public CloseAction? CloseAction { get; set; }
-        public AppLanguage? Language { get; set; }
-        public string? AcceptedTermsVersion { get; set; }
-        public string? RequiredUpdateVersion { get; set; }
-    }
-
     [Fact]
     public void StatusLinesFollowTheCertificateAndTheAccount()
     {
-        var vm = new MainViewModel(new FakeStartup(), new FakePrefs());
+        var vm = new MainViewModel(new FakeStartup(), new TestPrefs());
         Assert.True(vm.ShowLogIn);
         Assert.Equal(Localizer.L("status.noCertificate"), vm.CertificateStatus);
 
@@ -50,7 +42,7 @@ public class ViewModelTests
     public void StartAtLoginIsWrittenThroughAndRevertedOnFailure()
     {
         var startup = new FakeStartup();
-        var main = new MainViewModel(startup, new FakePrefs());
+        var main = new MainViewModel(startup, new TestPrefs());
         main.StartAtLogin = true;
         Assert.True(startup.IsRegistered);
 
@@ -71,7 +63,7 @@ public class ViewModelTests
     [Fact]
     public void CloseActionAndLanguageChoicesAreKeptInThePreferences()
     {
-        var prefs = new FakePrefs();
+        var prefs = new TestPrefs();
         var vm = new MainViewModel(new FakeStartup(), prefs);
         Assert.False(vm.CloseActionChosen);
         Assert.True(vm.CloseMinimizesToTray);
@@ -133,11 +125,4 @@ public class ViewModelTests
         Assert.False(vm.IsBusy);
     }
 
-    private sealed class EmptySessions : IRemoteSessionStore
-    {
-        public RemoteSession? Load() => null;
-        public void Save(RemoteSession session) { }
-        public Task SaveAsync(RemoteSession session, SessionPersistence persistence, CancellationToken ct = default) => Task.CompletedTask;
-        public void UpdateRefreshToken(string refreshToken) { }
-    }
 }
