@@ -32,12 +32,3 @@ public interface IAppPreferences
     /// <summary>The update version that must be installed before signing goes on.</summary>
     string? RequiredUpdateVersion { get; set; }
 }
-
-/// <summary>The step the REST signing dialog is on.</summary>
-public enum RestSigningStep
-{
-    /// <summary>Entering the certificate PIN.</summary>
-    Pin,
-    /// <summary>Entering the SMS code.</summary>
-    Code,
-}
