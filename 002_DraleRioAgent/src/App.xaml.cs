@@ -249,8 +249,9 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         // Certificates are removed first, while the host's store is still alive; the host is
-        // disposed after the tray and updater.
-        UnregisterCerts();
+        // disposed after the tray and updater. A second instance, or one that quit before its
+        // host started, leaves the running instance's certificates alone.
+        if (_host is not null) UnregisterCerts();
         _tray?.Dispose();
         _updater?.Dispose();
         _host?.Dispose();
