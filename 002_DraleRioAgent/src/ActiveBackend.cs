@@ -90,9 +90,10 @@ internal static class ActiveBackend
             // sign_in_completed event.
             if (der is { Length: > 0 })
             {
-                // A failed store install is reported to the user but does not stop the telemetry
-                // event that follows.
-                try { installer.Install(container, der); }
+                // The agent's store now holds only this certificate, so every earlier entry leaves
+                // Windows too. A failed store install is reported to the user but does not stop
+                // the telemetry event that follows.
+                try { installer.UninstallAll(); installer.Install(container, der); }
                 catch (Exception ex) { showError(Localizer.L("err.registerStoreImport", ex.Message)); }
 
                 var info = host.Store.Info(container);
