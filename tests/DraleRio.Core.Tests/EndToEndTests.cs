@@ -120,8 +120,8 @@ public sealed class EndToEndTests : IClassFixture<StandInFixture>, IDisposable
         return rest;
     }
 
-    private RestSigningViewModel SigningVm(RestService rest)
-        => new(rest, _server.User.CredentialId, "Ana Popescu", Hash, Sha256Oid, sessionEmail: _server.User.Options.Email);
+    private RestSigningViewModel SigningVm(RestService rest, Func<DateTimeOffset>? now = null)
+        => new(rest, _server.User.CredentialId, "Ana Popescu", Hash, Sha256Oid, now: now, sessionEmail: _server.User.Options.Email);
 
     [Fact]
     public async Task BrowserSignInImportsTheOneCredentialAndKeepsTheSession()
@@ -155,13 +155,24 @@ public sealed class EndToEndTests : IClassFixture<StandInFixture>, IDisposable
     [Fact]
     public async Task PinAndSmsCodeSignWithoutASessionWindow()
     {
-        var vm = SigningVm(await PasswordSignInAsync());
+        var clock = DateTimeOffset.UtcNow;
+        var vm = SigningVm(await PasswordSignInAsync(), () => clock);
         await vm.InitializeAsync();
         Assert.False(vm.SessionFresh);
 
         vm.Pin = "1234";
         await vm.ContinueAsync();
         Assert.True(vm.IsCodeStep);
+        // The resend button shows the cooldown, then, announced by the tick, the offer of a new code.
+        Assert.Equal(Localizer.L("rest.sign.cooldown", "5:00"), vm.ResendText);
+        Assert.False(vm.CanRequestSms);
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        clock = clock.AddSeconds(RestSigningViewModel.SmsCooldownSeconds);
+        vm.NotifyCooldownTick();
+        Assert.Contains(nameof(vm.ResendText), raised);
+        Assert.Equal(Localizer.L("rest.sign.resend"), vm.ResendText);
+        Assert.True(vm.CanRequestSms);
         vm.Otp = LastCode;
         await vm.AuthorizeAsync();
 

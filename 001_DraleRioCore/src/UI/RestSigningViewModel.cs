@@ -24,6 +24,11 @@ public sealed class RestSigningViewModel : ViewModelBase
         "rest.sign.cooldown",
         System.TimeSpan.FromSeconds(CooldownRemainingSeconds).ToString(@"m\:ss"));
 
+    /// <summary>
+    /// The resend button's text: the cooldown while it runs, then the offer to send a new code.
+    /// </summary>
+    public string ResendText => CooldownRemainingSeconds > 0 ? CooldownText : Localizer.L("rest.sign.resend");
+
     public string RequestorText
     {
         get
@@ -419,7 +424,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     {
         // The only place where cooldown and session freshness are raised as time passes, so the
         // view must call it periodically.
-        RaiseMany(nameof(CooldownRemainingSeconds), nameof(CooldownText), nameof(CanRequestSms));
+        RaiseMany(nameof(CooldownRemainingSeconds), nameof(CooldownText), nameof(ResendText), nameof(CanRequestSms));
         RefreshSessionState();
     }
 
