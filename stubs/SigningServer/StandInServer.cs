@@ -59,12 +59,19 @@ public static class StandInServer
             return Results.NoContent();
         });
 
-        app.MapGet("appcast.xml", (IWebHostEnvironment env) =>
-        {
-            var path = Path.Combine(env.ContentRootPath, "appcast.xml");
-            return File.Exists(path) ? Results.File(path, "application/xml") : Results.NotFound();
-        });
+        // The update feed, the same for both architectures, and the placeholder download it offers.
+        foreach (var feed in new[] { "appcast.xml", "appcast-arm64.xml" })
+            app.MapGet(feed, (IWebHostEnvironment env) => ShippedFile(env, "appcast.xml", "application/xml"));
+        app.MapGet("stand-in-update.txt", (IWebHostEnvironment env) =>
+            ShippedFile(env, "stand-in-update.txt", "application/octet-stream"));
         return app;
+    }
+
+    /// <summary>A file shipped beside the stand-in, or 404 when it is not there.</summary>
+    private static IResult ShippedFile(IWebHostEnvironment env, string name, string contentType)
+    {
+        var path = Path.Combine(env.ContentRootPath, name);
+        return File.Exists(path) ? Results.File(path, contentType) : Results.NotFound();
     }
 
     private static IResult Error(string error, string description, int status = 400)
