@@ -1,10 +1,12 @@
 /*
  * Stand-in for the WPF-UI control library: the theme. ApplySystemTheme reads Windows' own light or
  * dark app setting and puts that theme's brushes into the application's resources under the keys
- * the agent's views read; the accent manager puts the accent colours (and lighter and darker steps
- * of the system accent) there too.
+ * the agent's views read, with styles that give WPF's own check boxes, lists and menu headers those
+ * brushes; the accent manager puts the accent colours (and lighter and darker steps of the system
+ * accent) there too.
  */
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
 
@@ -44,6 +46,22 @@ public static class ApplicationThemeManager
         Brush(resources, "SystemFillColorCriticalBrush", dark ? 0xFFFF99A4u : 0xFFC42B1Cu);
         Brush(resources, "SystemFillColorCautionBackgroundBrush", dark ? 0xFF433519u : 0xFFFFF4CEu);
 
+        // WPF's own controls draw their text in the system colours and a list on fixed white,
+        // whatever the theme; these styles give the ones the views use the theme's brushes. A
+        // sub-menu keeps WPF's light popup and the system's menu text; only a menu bar's header
+        // takes the theme's text colour.
+        resources[typeof(CheckBox)] = Themed(typeof(CheckBox), (Control.ForegroundProperty, "TextFillColorPrimaryBrush"));
+        resources[typeof(ListBox)] = Themed(typeof(ListBox), (Control.ForegroundProperty, "TextFillColorPrimaryBrush"),
+            (Control.BackgroundProperty, "CardBackgroundFillColorDefaultBrush"));
+        var menuItem = Themed(typeof(MenuItem), (Control.ForegroundProperty, SystemColors.MenuTextBrushKey));
+        menuItem.Triggers.Add(new Trigger
+        {
+            Property = MenuItem.RoleProperty,
+            Value = MenuItemRole.TopLevelHeader,
+            Setters = { new Setter(Control.ForegroundProperty, new DynamicResourceExtension("TextFillColorPrimaryBrush")) },
+        });
+        resources[typeof(MenuItem)] = menuItem;
+
         if (updateAccent)
         {
             var accent = SystemParameters.WindowGlassColor;
@@ -66,6 +84,15 @@ public static class ApplicationThemeManager
         {
             return ApplicationTheme.Light;
         }
+    }
+
+    /// <summary>A style for <paramref name="type"/> whose properties take the brushes under the given resource keys.</summary>
+    private static Style Themed(Type type, params (DependencyProperty Property, object Key)[] brushes)
+    {
+        var style = new Style(type);
+        foreach (var (property, key) in brushes)
+            style.Setters.Add(new Setter(property, new DynamicResourceExtension(key)));
+        return style;
     }
 
     private static void Brush(ResourceDictionary resources, string key, uint argb)
