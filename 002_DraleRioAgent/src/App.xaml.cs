@@ -125,6 +125,8 @@ public partial class App : Application
 
         // The welcome dialog is modal, so the restore below starts only after it closes.
         MaybeShowWelcome();
+        // The welcome window writes the Run key itself, so the ⚙ item reads it again.
+        settingsVm.ReloadStartAtLogin();
         // Not awaited; RestoreRememberedCertsAsync swallows its own failures.
         _ = RestoreRememberedCertsAsync(pinVault);
     }

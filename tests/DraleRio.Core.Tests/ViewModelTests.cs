@@ -1,7 +1,7 @@
 /*
  * The main window's and the welcome screen's state: status lines from the certificate and account,
- * the start-at-login switch written through and reverted on failure, and the close-action and
- * language choices kept in the preferences.
+ * the start-at-login switch written through, reverted on failure and read again after the welcome
+ * screen wrote it, and the close-action and language choices kept in the preferences.
  */
 using DraleRio.Core.Rest;
 using DraleRio.Core.Security;
@@ -58,6 +58,12 @@ public class ViewModelTests
         main.StartAtLogin = false;
         Assert.True(main.StartAtLogin);
         Assert.Equal("registry denied", main.ErrorMessage);
+
+        // The welcome window writes the registry itself; the main view-model then reads it again.
+        startup.Fail = false;
+        welcome.StartAtLogin = false;
+        Assert.PropertyChanged(main, nameof(MainViewModel.StartAtLogin), main.ReloadStartAtLogin);
+        Assert.False(main.StartAtLogin);
     }
 
     [Fact]

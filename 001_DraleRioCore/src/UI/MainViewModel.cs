@@ -127,6 +127,14 @@ public sealed class MainViewModel : ViewModelBase
         }
     }
 
+    /// <summary>Reads the start-at-login state from the registry again, after something other
+    /// than this view-model (the welcome window) has written it.</summary>
+    public void ReloadStartAtLogin()
+    {
+        _startAtLogin = _startup.IsRegistered;
+        Raise(nameof(StartAtLogin));
+    }
+
     /// <summary>Whether the user has picked a close action before (drives the first-close prompt).</summary>
     public bool CloseActionChosen => _prefs.CloseAction.HasValue;
 
