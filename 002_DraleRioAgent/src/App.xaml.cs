@@ -112,6 +112,8 @@ public partial class App : Application
             ExitApplication,
             updater.Enabled ? () => _ = updater.CheckNowAsync() : null);
         _tray.Show();
+        // A log-in or log-out from the main window changes the tray's tooltip too.
+        _main.CertificatesChanged += _tray.Refresh;
         updater.StartBackgroundChecks();
 
         // Activation signals from a second instance are marshalled to the UI thread with Invoke.

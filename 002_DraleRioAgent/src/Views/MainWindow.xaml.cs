@@ -2,7 +2,8 @@
  * Main agent window code-behind. It reads the certificate store held by the AgentHost, passes the
  * first container and the account state into the MainViewModel, and shows or hides the
  * required-update banner. Import, removal and the stay-signed-in toggle are handed to
- * ActiveBackend, and each is followed by a refresh so the view matches the store again. Closing is
+ * ActiveBackend, and each is followed by a refresh so the view matches the store again; an import
+ * or removal also raises CertificatesChanged for the tray. Closing is
  * intercepted: unless AllowClose has set the exit flag, the window either hides to the tray or
  * calls the exit callback, and the first time it asks the user which of the two they want.
  */
@@ -38,6 +39,9 @@ public partial class MainWindow
     /// hiding.
     /// </summary>
     private bool _exiting;
+
+    /// <summary>Raised after a log-in or log-out from this window has changed the certificates.</summary>
+    internal event Action? CertificatesChanged;
 
     public MainWindow(
         MainViewModel vm,
@@ -173,6 +177,7 @@ public partial class MainWindow
     {
         await ActiveBackend.ImportAsync(this, _host, _pinVault, _otpStore, _installer, ShowError);
         RefreshState();
+        CertificatesChanged?.Invoke();
     }
 
     private void Details_Click(object sender, RoutedEventArgs e)
@@ -204,6 +209,7 @@ public partial class MainWindow
                 ActiveBackend.OnCertificateRemoved(_host);
             }
             RefreshState();
+            CertificatesChanged?.Invoke();
             return;
         }
         var container = containers[0];
@@ -225,6 +231,7 @@ public partial class MainWindow
         try { _installer.Uninstall(container); }
         catch (Exception ex) { ShowError(Localizer.L("err.cleanStore", ex.Message)); }
         RefreshState();
+        CertificatesChanged?.Invoke();
     }
 
     private void ShowError(string text)
