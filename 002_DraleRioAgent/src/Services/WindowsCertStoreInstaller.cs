@@ -1,10 +1,13 @@
 /*
  * Puts the imported certificate into the current user's personal store (CurrentUser\My), where
  * PDF readers and office apps look for signing certificates. Each one is marked by its friendly
- * name, so the installer finds again the ones it put there, and its key provider info names the
- * container for the key-storage provider that forwards signing to this agent's pipe.
+ * name, made from the name the agent's store lists the container under (CertificateStore keeps only
+ * the part before the last dot), so the installer finds again the ones it put there, also from a
+ * name the store lists. Its key provider info names the container for the key-storage provider
+ * that forwards signing to this agent's pipe.
  */
 using System.ComponentModel;
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
@@ -19,19 +22,24 @@ public sealed class WindowsCertStoreInstaller
     private const string Marker = "DraleRio: ";
     private const uint CertKeyProvInfoPropId = 2;
 
-    /// <summary>Installs the certificate for <paramref name="container"/>, replacing an earlier one.</summary>
+    /// <summary>
+    /// Installs the certificate for <paramref name="container"/>, replacing an earlier one. It is
+    /// marked with the name the agent's store lists the container under, the name that
+    /// <see cref="Uninstall"/> is given.
+    /// </summary>
     public void Install(string container, byte[] der)
     {
         using var cert = X509CertificateLoader.LoadCertificate(der);
-        cert.FriendlyName = Marker + container;
+        var marker = Marker + Path.GetFileNameWithoutExtension(container);
+        cert.FriendlyName = marker;
         SetKeyProviderInfo(cert, container);
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
-        RemoveWhere(store, c => c.FriendlyName == Marker + container);
+        RemoveWhere(store, c => c.FriendlyName == marker);
         store.Add(cert);
     }
 
-    /// <summary>Removes the certificate installed for <paramref name="container"/>.</summary>
+    /// <summary>Removes the certificate installed for <paramref name="container"/>, as the agent's store lists it.</summary>
     public void Uninstall(string container) => Remove(c => c.FriendlyName == Marker + container);
 
     /// <summary>Removes every certificate this agent installed.</summary>
