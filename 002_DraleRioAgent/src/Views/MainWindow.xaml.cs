@@ -1,9 +1,9 @@
 /*
  * Main agent window code-behind. It reads the certificate store held by the AgentHost, passes the
  * first container and the account state into the MainViewModel, and shows or hides the
- * required-update banner. Import, removal and the stay-signed-in toggle are handed to
- * ActiveBackend, and each is followed by a refresh so the view matches the store again; an import
- * or removal also raises CertificatesChanged for the tray. Closing is
+ * required-update banner, also after a change of language. Import, removal and the stay-signed-in
+ * toggle are handed to ActiveBackend, and each is followed by a refresh so the view matches the
+ * store again; an import or removal also raises CertificatesChanged for the tray. Closing is
  * intercepted: unless AllowClose has set the exit flag, the window either hides to the tray or
  * calls the exit callback, and the first time it asks the user which of the two they want.
  */
@@ -71,6 +71,8 @@ public partial class MainWindow
             RefreshState();
             _ = DetectHelloAsync();
         };
+        // The banner's text is set in code, so it is set again in the new language.
+        Localizer.LanguageChanged += RefreshState;
     }
 
     private void RefreshState()
