@@ -118,17 +118,16 @@ public sealed class MainViewModel : ViewModelBase
             catch (Exception ex)
             {
                 ErrorMessage = ex.Message;
-                // The field is written directly because going through the setter would call
-                // Register or Unregister again; the explicit Raise then pushes the reverted value
+                // The reload writes the field directly because going through the setter would call
+                // Register or Unregister again; its explicit Raise then pushes the reverted value
                 // back to the view.
-                _startAtLogin = _startup.IsRegistered;      // revert the checkbox to what's true
-                Raise(nameof(StartAtLogin));
+                ReloadStartAtLogin();      // revert the checkbox to what's true
             }
         }
     }
 
-    /// <summary>Reads the start-at-login state from the registry again, after something other
-    /// than this view-model (the welcome window) has written it.</summary>
+    /// <summary>Reads the start-at-login state from the registry again: after a failed write, or
+    /// after something other than this view-model (the welcome window) has written it.</summary>
     public void ReloadStartAtLogin()
     {
         _startAtLogin = _startup.IsRegistered;
