@@ -28,6 +28,13 @@ public class CertificateStoreTests
         store.Delete("ana");
         Assert.Empty(store.ListContainers());
         Assert.Null(store.Load("ana"));
+
+        // A name with two dots is listed under a name that leads back to its file.
+        store.Save("EXEMPLU S.R.L.", cert.RawData);
+        Assert.Equal(["EXEMPLU S.R.L.cer"], store.ListContainers());
+        Assert.Equal(["EXEMPLU S.R.L.cer"], store.List().Select(c => c.Container));
+        store.Delete("EXEMPLU S.R.L.cer");
+        Assert.Empty(store.ListContainers());
     }
 
     [Fact]
