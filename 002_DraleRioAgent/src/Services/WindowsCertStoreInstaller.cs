@@ -3,8 +3,8 @@
  * PDF readers and office apps look for signing certificates. Each one is marked by its friendly
  * name, made from the name the agent's store lists the container under (CertificateStore keeps only
  * the part before the last dot, and lists it with ".cer" when that part still holds a dot), so the
- * installer finds again the ones it put there, also from a name the store lists. Its key provider info names the container for the key-storage provider
- * that forwards signing to this agent's pipe.
+ * installer finds again the ones it put there, also from a name the store lists. Its key provider
+ * info names the container for the key-storage provider that forwards signing to this agent's pipe.
  */
 using System.ComponentModel;
 using System.IO;
