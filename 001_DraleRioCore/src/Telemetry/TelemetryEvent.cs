@@ -5,6 +5,7 @@
  * the text that the queue stores, one file per event, and that the sender later joins into a JSON
  * array.
  */
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -54,14 +55,15 @@ public sealed record TelemetryEvent
         IReadOnlyDictionary<string, string>? data = null)
     {
         // The time is converted to UTC and cut to whole seconds with a literal Z, so a time at
-        // +02:00 comes out two hours earlier and any milliseconds are dropped. The data is copied,
-        // so later changes to the caller's dictionary don't reach the event, and null becomes an
-        // empty object.
+        // +02:00 comes out two hours earlier and any milliseconds are dropped. The invariant
+        // culture keeps the Gregorian year and the ':' separator whatever the user's culture. The
+        // data is copied, so later changes to the caller's dictionary don't reach the event, and
+        // null becomes an empty object.
         return new TelemetryEvent
         {
             EventId = Guid.NewGuid().ToString(),
             Event = eventName,
-            OccurredAt = occurredAt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
+            OccurredAt = occurredAt.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             MachineId = ctx.MachineId,
             AppVersion = ctx.AppVersion,
             Backend = ctx.Backend,
