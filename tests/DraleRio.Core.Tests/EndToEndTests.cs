@@ -243,6 +243,11 @@ public sealed class EndToEndTests : IClassFixture<StandInFixture>, IDisposable
 
         var vm = new OtpPinViewModel(Soap(), user, user, Hash, Sha256Oid, otpStore: otpStore) { Pin = "1234" };
         await vm.RequestSmsAsync();
+        // The window's timer tick must re-enable the SMS button once the cooldown is over.
+        var raised = new List<string?>();
+        vm.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        vm.NotifyCooldownTick();
+        Assert.Contains(nameof(vm.CanRequestSms), raised);
         vm.Otp = LastCode;
         vm.RememberOtp = true;
         await vm.AuthorizeAsync();

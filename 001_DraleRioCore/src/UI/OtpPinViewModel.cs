@@ -445,5 +445,6 @@ public sealed class OtpPinViewModel : ViewModelBase
     /// call this periodically.
     /// </summary>
     public void NotifyCooldownTick() =>
-        RaiseMany(nameof(CooldownRemainingSeconds), nameof(CooldownText), nameof(PersistentOtpRemainingMinutes));
+        RaiseMany(nameof(CooldownRemainingSeconds), nameof(CooldownText), nameof(PersistentOtpRemainingMinutes),
+                  nameof(CanRequestSms));
 }
