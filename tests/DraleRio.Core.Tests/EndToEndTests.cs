@@ -63,10 +63,12 @@ public sealed class EndToEndTests : IClassFixture<StandInFixture>, IDisposable
     {
         public RemoteSession? Session;
         public SessionPersistence? Persistence;
+        public bool FailSave;
         public RemoteSession? Load() => Session;
         public void Save(RemoteSession session) => Session = session;
         public Task SaveAsync(RemoteSession session, SessionPersistence persistence, CancellationToken ct = default)
         {
+            if (FailSave) throw new IOException("the vault refused the session");
             (Session, Persistence) = (session, persistence);
             return Task.CompletedTask;
         }
@@ -98,9 +100,10 @@ public sealed class EndToEndTests : IClassFixture<StandInFixture>, IDisposable
     }
 
     /// <summary>Signs in through the browser and imports, as the agent's import does.</summary>
-    private async Task<(RestService Client, MemorySessions Sessions, CertificateStore Store, RestCertImportViewModel Vm)> ImportAsync()
+    private async Task<(RestService Client, MemorySessions Sessions, CertificateStore Store, RestCertImportViewModel Vm)> ImportAsync(
+        MemorySessions? sessions = null)
     {
-        var sessions = new MemorySessions();
+        sessions ??= new MemorySessions();
         var rest = Rest(sessions);
         var store = new CertificateStore(_dir.Path);
         var vm = new RestCertImportViewModel(rest, store, sessions)
@@ -134,6 +137,15 @@ public sealed class EndToEndTests : IClassFixture<StandInFixture>, IDisposable
         Assert.Equal(SessionPersistence.Full, sessions.Persistence);
         Assert.Equal(_server.User.Options.Email, sessions.Session!.Email);
         Assert.Equal(_server.User.CredentialId, sessions.Session.CredentialID);
+
+        // A failed save leaves an earlier account's session stored; choosing the certificate again
+        // keeps this sign-in's own refresh token.
+        var failing = new MemorySessions { FailSave = true, Session = new RemoteSession("old@example.test", "old", "old-token") };
+        var (_, _, _, again) = await ImportAsync(failing);
+        Assert.Equal(Localizer.L("rest.staySignedIn.failed"), again.PersistWarning);
+        await again.ChooseAsync(again.CachedCredentials()[0]);
+        Assert.Equal(_server.User.Options.Email, failing.Session!.Email);
+        await Rest(failing).AccessTokenAsync();
     }
 
     [Fact]

@@ -289,6 +289,7 @@ public sealed class RestCertImportViewModel : ViewModelBase
             // Any exception from saving becomes the localized PersistWarning text instead of
             // failing the sign-in.
             await _sessionStore.SaveAsync(newSession, persistence, ct).ConfigureAwait(true);
+            PersistWarning = "";
         }
         catch (Exception)
         {
@@ -326,9 +327,13 @@ public sealed class RestCertImportViewModel : ViewModelBase
             }
             else
             {
-                // The stored refresh token takes precedence over the in-memory one, and this
-                // synchronous Save passes no persistence choice.
-                string refresh = _sessionStore.Load()?.RefreshToken ?? _refreshToken!;
+                // The stored refresh token, which may have been rotated, takes precedence over the
+                // in-memory one when it is this account's and not empty (a protected session or a
+                // failed save leaves no token or another account's); this synchronous Save passes
+                // no persistence choice.
+                string refresh = _sessionStore.Load() is { RefreshToken: { Length: > 0 } stored } session
+                                 && string.Equals(session.Email, _email, StringComparison.OrdinalIgnoreCase)
+                    ? stored : _refreshToken!;
                 _sessionStore.Save(new RemoteSession(sessionIdentifier, item.CredentialId, refresh, item.CertificateDer));
             }
             // Set only once both the certificate and the session are stored; any exception leaves
