@@ -1,11 +1,13 @@
 /*
  * The REST client's rules that need no server: PKCE, the authorization URL, base64url, the factors
- * of an auth expression and the leaf of a certificate chain.
+ * of an auth expression, the leaf of a certificate chain and the chooser's item for a certificate.
  */
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using DraleRio.Core.Rest;
+using DraleRio.Core.UI;
 
 namespace DraleRio.Core.Tests;
 
@@ -72,5 +74,24 @@ public class RestRulesTests
         Assert.Equal(leaf.RawData, RestService.LeafCertificateDer(chain));
         Assert.Equal(ca.RawData, RestService.LeafCertificateDer(["%%%", Convert.ToBase64String(ca.RawData)]));
         Assert.Null(RestService.LeafCertificateDer([]));
+    }
+
+    [Fact]
+    public void CertificateWhoseNameJoinsTwoValuesInOnePartIsStillOffered()
+    {
+        // The common name and the serial number in one relative distinguished name.
+        var name = new AsnWriter(AsnEncodingRules.DER);
+        using (name.PushSequence())
+        using (name.PushSetOf())
+        {
+            using (name.PushSequence()) { name.WriteObjectIdentifier("2.5.4.3"); name.WriteCharacterString(UniversalTagNumber.UTF8String, "Ana Popescu"); }
+            using (name.PushSequence()) { name.WriteObjectIdentifier("2.5.4.5"); name.WriteCharacterString(UniversalTagNumber.PrintableString, "PNORO-123"); }
+        }
+        using var key = RSA.Create(2048);
+        using var cert = new CertificateRequest(new X500DistinguishedName(name.Encode()), key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+
+        var item = RestCredentialItem.From(new RestService.CredentialInfo("c", cert.RawData, null, null));
+        Assert.Equal(cert.GetNameInfo(X509NameType.SimpleName, false), item!.CommonName);
     }
 }

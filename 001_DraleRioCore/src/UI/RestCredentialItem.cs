@@ -118,11 +118,12 @@ public sealed class RestCredentialItem
     {
         try
         {
-            // Returns the value of the first RDN, in this enumeration order, whose single
-            // attribute type matches the OID; no match gives an empty string.
+            // Returns the value of the first single-valued RDN, in this enumeration order, whose
+            // attribute type matches the OID; a multi-valued RDN (CN+serialNumber) is skipped, and
+            // no match gives an empty string.
             foreach (var rdn in cert.SubjectName.EnumerateRelativeDistinguishedNames(reversed: true))
             {
-                if (rdn.GetSingleElementType().Value == oid)
+                if (!rdn.HasMultipleElements && rdn.GetSingleElementType().Value == oid)
                     return rdn.GetSingleElementValue() ?? "";
             }
         }
