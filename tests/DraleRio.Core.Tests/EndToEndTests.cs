@@ -162,6 +162,17 @@ public sealed class EndToEndTests : IClassFixture<StandInFixture>, IDisposable
 
         Assert.True(Verifies(vm.Signature!));
         Assert.Equal(sent, _server.State.SentCodes.Count);
+
+        // Cancelled as the authorization starts: no signature, and Completed fires once.
+        var cancelled = SigningVm(rest);
+        await cancelled.InitializeAsync();
+        int completed = 0;
+        cancelled.Completed += (_, _) => completed++;
+        cancelled.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(cancelled.IsBusy) && cancelled.IsBusy) cancelled.Cancel(); };
+        cancelled.Pin = "1234";
+        await cancelled.ContinueAsync();
+        Assert.Null(cancelled.Signature);
+        Assert.Equal(1, completed);
     }
 
     [Fact]

@@ -327,10 +327,12 @@ public sealed class OtpPinViewModel : ViewModelBase
         // state untouched.
         IsBusy = true;
         ErrorMessage = "";
+        // Linked to Cancel, so a cancelled dialog neither signs nor completes a second time.
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct, _cancelCts.Token);
         try
         {
             byte[] signature = await _soap
-                .SignHashRawAsync(Username, Pin, otp, _hashBytes, _hashOid, ct)
+                .SignHashRawAsync(Username, Pin, otp, _hashBytes, _hashOid, cancel.Token)
                 .ConfigureAwait(true);
             Signature = signature;
             // Only a fresh (non-quick) authorization can opt into persistence. Persisting the OTP is
@@ -341,7 +343,7 @@ public sealed class OtpPinViewModel : ViewModelBase
                 try
                 {
                     await _soap
-                        .MarkOtpCodeAsPersistentRawAsync(Username, Pin, otp, PersistentOtpMinutes, ct)
+                        .MarkOtpCodeAsPersistentRawAsync(Username, Pin, otp, PersistentOtpMinutes, cancel.Token)
                         .ConfigureAwait(true);
                     // The local record gets a 60-minute lifetime counted from when the server
                     // accepted the request.
@@ -372,6 +374,7 @@ public sealed class OtpPinViewModel : ViewModelBase
             // the code and retry.
             ErrorMessage = exCheck.Message;
         }
+        catch (OperationCanceledException) when (_cancelCts.IsCancellationRequested) { }
         finally { IsBusy = false; }
     }
 
@@ -396,9 +399,13 @@ public sealed class OtpPinViewModel : ViewModelBase
         StatusMessage = "";
     }
 
+    /// <summary>Cancelled by <see cref="Cancel"/>; stops an authorization in flight.</summary>
+    private readonly CancellationTokenSource _cancelCts = new();
+
     /// <summary>Answer Cancel: closes the dialog without a signature.</summary>
     public void Cancel()
     {
+        _cancelCts.Cancel();
         // The flag is set before raising Completed so handlers already see WasCancelled true.
         WasCancelled = true;
         Completed?.Invoke(this, EventArgs.Empty);

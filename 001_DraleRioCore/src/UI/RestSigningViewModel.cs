@@ -414,11 +414,14 @@ public sealed class RestSigningViewModel : ViewModelBase
         // `SmsRequestedAt` is deliberately not reset, so the cooldown keeps running.
     }
 
+    /// <summary>Cancelled by <see cref="Cancel"/>; stops an authorization in flight.</summary>
+    private readonly System.Threading.CancellationTokenSource _cancelCts = new();
+
     /// <summary>
-    /// Works even while busy: it cancels any browser sign-in, then marks the dialog cancelled and
-    /// raises Completed.
+    /// Works even while busy: it cancels any browser sign-in and authorization, then marks the
+    /// dialog cancelled and raises Completed.
     /// </summary>
-    public void Cancel() { CancelConfirmSignIn(); WasCancelled = true; Completed?.Invoke(this, EventArgs.Empty); }
+    public void Cancel() { CancelConfirmSignIn(); _cancelCts.Cancel(); WasCancelled = true; Completed?.Invoke(this, EventArgs.Empty); }
 
     public void NotifyCooldownTick()
     {
@@ -486,6 +489,8 @@ public sealed class RestSigningViewModel : ViewModelBase
         Log($"authorize: {(sessionAttempt ? "PIN alone (session window)" : otp.Length == 0 ? "PIN alone" : "PIN + SMS code")}");
 
         IsBusy = true; ErrorMessage = "";
+        // Linked to Cancel, so a cancelled dialog neither signs nor completes a second time.
+        using var cancel = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct, _cancelCts.Token);
         try
         {
             var hash = Convert.ToBase64String(_hashBytes);
@@ -495,8 +500,8 @@ public sealed class RestSigningViewModel : ViewModelBase
             // A session attempt sends no challenge, so the server decides from the PIN and its
             // session window alone.
             var sigId = await _rest.AuthorizeAsync(_credentialId, new[] { hash }, _hashOid, Pin, otp,
-                sessionAttempt ? null : _challenge, 1, ct).ConfigureAwait(true);
-            var sigs = await _rest.SignHashAsync(_credentialId, sigId, new[] { hash }, _hashOid, signAlgo, ct).ConfigureAwait(true);
+                sessionAttempt ? null : _challenge, 1, cancel.Token).ConfigureAwait(true);
+            var sigs = await _rest.SignHashAsync(_credentialId, sigId, new[] { hash }, _hashOid, signAlgo, cancel.Token).ConfigureAwait(true);
             // The first returned signature is kept; an empty list is treated as an error.
             Signature = sigs.FirstOrDefault() ?? throw RestException.Parse("signatures/signHash (empty)");
             Log("signed");
@@ -522,6 +527,7 @@ public sealed class RestSigningViewModel : ViewModelBase
                 ? Localizer.L("error.fault.invalidPin")
                 : ex.Message;
         }
+        catch (OperationCanceledException) when (_cancelCts.IsCancellationRequested) { }
         finally { IsBusy = false; }
 
         if (!fallbackDue) return;
