@@ -47,9 +47,8 @@ public sealed class CertificateStore
 
     /// <summary>
     /// List container identifiers stored locally: the <c>&lt;container&gt;</c> part of the
-    /// <c>.cer</c> files in the managed directory, or the whole file name when that part still
-    /// holds a dot, ordinal-sorted. Each one leads <see cref="PathFor"/> back to its file.
-    /// Empty when the directory does not exist.
+    /// <c>.cer</c> files in the managed directory, ordinal-sorted. Each one leads
+    /// <see cref="PathFor"/> back to its file. Empty when the directory does not exist.
     /// </summary>
     public IReadOnlyList<string> ListContainers()
     {
@@ -58,12 +57,12 @@ public sealed class CertificateStore
         if (!System.IO.Directory.Exists(Directory))
             return [];
         // Ordinal order compares char codes, so "Zeta" sorts before "alpha"; a file named just
-        // ".cer" yields an empty name, which the Where filter drops. PathFor drops the part after
-        // the last dot, so "EXEMPLU S.R.L.cer" is listed whole and "Ana M.cer" as "Ana M".
+        // ".cer" yields an empty name, which the Where filter drops. "Ana M. Popescu.cer" is
+        // listed as "Ana M. Popescu".
         return System.IO.Directory.EnumerateFiles(Directory, "*.cer")
             .Select(Path.GetFileNameWithoutExtension)
             .Where(n => !string.IsNullOrEmpty(n))
-            .Select(n => n!.Contains('.') ? n + ".cer" : n!)
+            .Select(n => n!)
             .OrderBy(n => n, StringComparer.Ordinal)
             .ToList();
     }
@@ -128,7 +127,7 @@ public sealed class CertificateStore
     public StoredCertificate? Find(string container)
     {
         // Follows the same null rules as Load; the container string is kept as given, not the
-        // shortened file name.
+        // file name PathFor makes of it.
         X509Certificate2? cert = Load(container);
         return cert is null ? null : new StoredCertificate(container, cert);
     }
@@ -230,10 +229,10 @@ public sealed class CertificateStore
     /// </summary>
     internal string PathFor(string container)
     {
-        // Only the last path segment without its extension is kept: "sub\alice.key" becomes
-        // "alice" and maps to Directory\alice.cer, so "alice.a" and "alice.b" share one file. A name
-        // that ListContainers gives, such as "S.R.L.cer", maps back to the file it was listed from.
-        string name = Path.GetFileNameWithoutExtension(container);
+        // Only the last path segment is kept, dots included: "sub\Ana M. Popescu" maps to
+        // Directory\Ana M. Popescu.cer, so "Ana M. Popescu" and "Ana M. Ionescu" keep their own
+        // files, and a name that ListContainers gives maps back to the file it was listed from.
+        string name = Path.GetFileName(container);
         if (string.IsNullOrWhiteSpace(name))
             throw new ArgumentException("container must be a non-empty file-name-safe string", nameof(container));
 

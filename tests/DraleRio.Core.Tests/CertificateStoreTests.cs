@@ -29,11 +29,18 @@ public class CertificateStoreTests
         Assert.Empty(store.ListContainers());
         Assert.Null(store.Load("ana"));
 
-        // A name with two dots is listed under a name that leads back to its file.
+        // Names with dots keep them: each is listed as saved, loads its own certificate and is
+        // deleted under its listed name.
+        using var other = TestCerts.SelfSigned("CN=Ana M. Ionescu");
         store.Save("EXEMPLU S.R.L.", cert.RawData);
-        Assert.Equal(["EXEMPLU S.R.L.cer"], store.ListContainers());
-        Assert.Equal(["EXEMPLU S.R.L.cer"], store.List().Select(c => c.Container));
-        store.Delete("EXEMPLU S.R.L.cer");
+        store.Save("Ana M. Popescu", cert.RawData);
+        store.Save("Ana M. Ionescu", other.RawData);
+        Assert.Equal(["Ana M. Ionescu", "Ana M. Popescu", "EXEMPLU S.R.L."], store.ListContainers());
+        Assert.Equal(store.ListContainers(), store.List().Select(c => c.Container));
+        Assert.Equal(cert.Thumbprint, store.Load("Ana M. Popescu")!.Thumbprint);
+        Assert.Equal(other.Thumbprint, store.Load("Ana M. Ionescu")!.Thumbprint);
+        store.Delete("EXEMPLU S.R.L.");
+        store.DeleteAll();
         Assert.Empty(store.ListContainers());
     }
 

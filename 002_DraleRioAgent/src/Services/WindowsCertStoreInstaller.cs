@@ -1,10 +1,10 @@
 /*
  * Puts the imported certificate into the current user's personal store (CurrentUser\My), where
  * PDF readers and office apps look for signing certificates. Each one is marked by its friendly
- * name, made from the name the agent's store lists the container under (CertificateStore keeps only
- * the part before the last dot, and lists it with ".cer" when that part still holds a dot), so the
- * installer finds again the ones it put there, also from a name the store lists. Its key provider
- * info names the container for the key-storage provider that forwards signing to this agent's pipe.
+ * name, made from the name the agent's store lists the container under (CertificateStore keeps the
+ * last path segment, dots included), so the installer finds again the ones it put there, also from
+ * a name the store lists. Its key provider info names the container for the key-storage provider
+ * that forwards signing to this agent's pipe.
  */
 using System.ComponentModel;
 using System.IO;
@@ -30,8 +30,7 @@ public sealed class WindowsCertStoreInstaller
     public void Install(string container, byte[] der)
     {
         using var cert = X509CertificateLoader.LoadCertificate(der);
-        var name = Path.GetFileNameWithoutExtension(container);
-        var marker = Marker + (name.Contains('.') ? name + ".cer" : name);
+        var marker = Marker + Path.GetFileName(container);
         cert.FriendlyName = marker;
         SetKeyProviderInfo(cert, container);
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
