@@ -101,12 +101,16 @@ public sealed class TelemetryService
         await _flushLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
+            // Files this flush has already sent or dropped; one that can't be deleted (locked or
+            // read-only) stays on disk but is not taken again, so the loop still ends.
+            var handled = new HashSet<string>();
             while (Enabled)
             {
                 // Each pass rereads the queue oldest first, and each success deletes its batch, so
                 // 120 files go out as batches of 50, 50 and 20.
-                var batch = QueuedFiles().Take(MaxBatchSize).ToList();
+                var batch = QueuedFiles().Where(f => !handled.Contains(f)).Take(MaxBatchSize).ToList();
                 if (batch.Count == 0) break;
+                handled.UnionWith(batch);
 
                 // Read + drop unreadable/garbage files; send only valid event JSON.
                 var eventJson = new List<string>(batch.Count);
