@@ -113,8 +113,9 @@ public static class ServerFaultMap
         {
             // The stored prefix is normalized on each pass, so a fault written with or without
             // diacritics still selects its wrapper; for example "Codul OTP nu a putut fi validat:
-            // null" selects the validateOtp prefix.
-            if (!norm.StartsWith(Normalize(wrapper.Prefix), StringComparison.Ordinal))
+            // null" selects the validateOtp prefix. Its trailing space is not required, since
+            // trimming removes it from a fault whose cause is empty.
+            if (!norm.StartsWith(Normalize(wrapper.Prefix).TrimEnd(), StringComparison.Ordinal))
                 continue;
 
             // The cause is cut from the trimmed original rather than the normalized text, so the
