@@ -119,8 +119,10 @@ internal sealed class CredentialManagerRemoteSessionStore : IRemoteSessionStore
         lock (_gate)
         {
             // When another Save, SaveAsync or Clear ran meanwhile, that call's state stands and
-            // this call writes nothing.
-            if (!ReferenceEquals(_session, session)) return; // superseded while we awaited
+            // this call writes nothing; a rotated refresh token (UpdateRefreshToken) is this same
+            // session and is persisted with it.
+            if (_session is null || _session with { RefreshToken = session.RefreshToken } != session)
+                return; // superseded while we awaited
             // Reference comparison: a reused held key is already _helloKey and must not be zeroed
             // by ForgetKey, so only a newly derived array replaces it.
             if (helloKey != null && helloKey != _helloKey)
