@@ -49,6 +49,9 @@ public sealed class RestSigningCoordinator : ISigningCoordinator
         // RunContinuationsAsynchronously keeps the awaiting request code from running inline on
         // the UI thread when the dialog's result is set.
         var tcs = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Registered before the dialog opens, so a cancellation while it is shown wins over the
+        // cancelled-by-the-user result; disposing the registration on return detaches the callback.
+        using var reg = ct.Register(() => tcs.TrySetCanceled(ct));
         // Awaiting InvokeAsync waits until the whole delegate, including the modal dialog, has
         // run.
         await _app.Dispatcher.InvokeAsync(() =>
@@ -69,6 +72,9 @@ public sealed class RestSigningCoordinator : ISigningCoordinator
 
                 SigningLog($"--- sign request from {caller?.ProcessName ?? "<unknown caller>"} ({hashAlg})");
                 var window = new RestSigningWindow(vm);
+                // The caller's cancellation cancels the dialog as its Cancel button does, which
+                // closes the window.
+                using var cancelDialog = ct.Register(() => _app.Dispatcher.BeginInvoke(vm.Cancel));
                 window.ShowDialog();
 
                 // A window closed without a signature counts as cancelled, so the caller always
@@ -86,9 +92,6 @@ public sealed class RestSigningCoordinator : ISigningCoordinator
             }
         });
 
-        // A cancellation that comes before the task completes turns the result into a cancelled
-        // task; disposing the registration on return detaches the callback.
-        using var reg = ct.Register(() => tcs.TrySetCanceled(ct));
         return await tcs.Task.ConfigureAwait(false);
     }
 

@@ -60,6 +60,11 @@ namespace DraleRio.Agent.Services
             var tcs = new TaskCompletionSource<byte[]>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
 
+            // Each TrySet call succeeds only if the task is still pending, so whichever outcome
+            // comes first wins; registered before the dialog opens, so a cancellation while it is
+            // shown wins, and disposing the registration at method exit detaches the callback.
+            using var reg = ct.Register(() => tcs.TrySetCanceled(ct));
+
             // ShowDialog must run on the thread that owns the Application's dispatcher; this await
             // returns only after the modal window has closed.
             await _app.Dispatcher.InvokeAsync(() =>
@@ -78,6 +83,9 @@ namespace DraleRio.Agent.Services
                         displayName: displayName);
 
                     var window = new OtpPinWindow(vm);
+                    // The caller's cancellation cancels the dialog as its Cancel button does, which
+                    // closes the window.
+                    using var cancelDialog = ct.Register(() => _app.Dispatcher.BeginInvoke(vm.Cancel));
                     window.ShowDialog();
 
                     // Both checks matter: a window closed without producing a signature is treated
@@ -93,9 +101,6 @@ namespace DraleRio.Agent.Services
                 }
             });
 
-            // Each TrySet call succeeds only if the task is still pending, so whichever outcome
-            // comes first wins; disposing the registration at method exit detaches the callback.
-            using var reg = ct.Register(() => tcs.TrySetCanceled(ct));
             return await tcs.Task.ConfigureAwait(false);
         }
 
