@@ -30,7 +30,7 @@ namespace DraleRio.Agent;
 internal static class ActiveBackend
 {
     /// <summary>
-    /// Backend identifier; AgentHost builds its telemetry environment with the same literal.
+    /// Backend identifier; AgentHost builds its telemetry environment with it.
     /// </summary>
     public const string Name = "rest";
 
@@ -103,7 +103,7 @@ internal static class ActiveBackend
                 {
                     ["certSerial"] = info?.SerialNumberHex ?? "",
                     ["certNotAfter"] = info?.NotAfter.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'") ?? "",
-                    ["termsVersion"] = TermsOfService.Enabled ? "1.1" : "",
+                    ["termsVersion"] = TermsOfService.Enabled ? TermsOfService.CurrentVersion : "",
                 });
             }
         }

@@ -77,7 +77,7 @@ public sealed class AgentHost : IDisposable
             Http,
             config.TelemetryUrl,
             config.TelemetryToken,
-            TelemetryEnvironment.Build("rest"));
+            TelemetryEnvironment.Build(ActiveBackend.Name));
 
         // Flushed in the background; cancelled by Dispose.
         _ = Task.Run(async () =>
@@ -111,7 +111,7 @@ public sealed class AgentHost : IDisposable
             .AddJsonFile("appsettings.local.json", optional: true, reloadOnChange: false)
             .Build();
 
-        var section = configuration.GetSection("DraleRio");
+        var section = configuration.GetSection(DraleRioConfig.SectionName);
         // The token comes from the config first, then from the Windows credential store, then from
         // the machine token (which is then saved to the credential store).
         var apiToken = section["ApiToken"] ?? "";

@@ -191,7 +191,7 @@ public partial class App : Application
 
         // Acceptance is saved only after the dialog reports Accepted; closing without accepting
         // saves nothing.
-        prefs.AcceptedTermsVersion = "1.1";
+        prefs.AcceptedTermsVersion = TermsOfService.CurrentVersion;
         return true;
     }
 

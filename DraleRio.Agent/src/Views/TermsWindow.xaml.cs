@@ -5,6 +5,7 @@
  */
 using System.Windows;
 using DraleRio.Agent.Services;
+using DraleRio.Core.UI;
 using AL=DraleRio.Core.Localizer;
 
 namespace DraleRio.Agent.Views;
@@ -19,7 +20,7 @@ public partial class TermsWindow
 
         HeadingText.Text = AL.L(isUpdate ? "terms.updatedHeading" : "terms.heading");
         IntroText.Text = AL.L(isUpdate ? "terms.updatedIntro" : "terms.intro");
-        VersionText.Text = AL.L("terms.version", "1.1");
+        VersionText.Text = AL.L("terms.version", TermsOfService.CurrentVersion);
 
         ResizableWindow.Enable(this, minWidth: 460);
         MinHeight = 400;

@@ -105,7 +105,7 @@ public sealed class RestCertImportViewModel : ViewModelBase
 
             // The redirect URI must match the one the browser sign-in used.
             (string email, string refreshToken) = await _rest.ExchangeAuthorizationCodeAsync(
-                code, "http://localhost:9111", codeVerifier, ct).ConfigureAwait(true);
+                code, LoopbackOAuthListener.RedirectUri, codeVerifier, ct).ConfigureAwait(true);
             // Stored before listing so ChooseAsync and KeepSessionAsync can use them.
             _email = email;
             _refreshToken = refreshToken;

@@ -356,7 +356,7 @@ public sealed class RestSigningViewModel : ViewModelBase
                 url => OpenBrowser?.Invoke(url), ConfirmSignInTimeout, _sessionEmail, token).ConfigureAwait(true);
 
             // The browser sign-in was not confirmed for this session's account.
-            if (!await _rest.ConfirmSignInAsync(result.Code, "http://localhost:9111", result.CodeVerifier,
+            if (!await _rest.ConfirmSignInAsync(result.Code, LoopbackOAuthListener.RedirectUri, result.CodeVerifier,
                     _sessionEmail, token).ConfigureAwait(true))
             {
                 // Returns without reloading the policy; finally still clears the busy state.
