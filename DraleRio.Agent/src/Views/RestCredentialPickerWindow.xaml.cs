@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Input;
 using DraleRio.Agent.Services;
 using DraleRio.Core.UI;
-using AL=DraleRio.Core.Localizer;
 namespace DraleRio.Agent.Views;
 
 /// <summary>

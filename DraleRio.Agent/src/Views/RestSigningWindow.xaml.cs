@@ -7,7 +7,6 @@
  */
 using DraleRio.Agent.Services;
 using DraleRio.Core.UI;
-using AL=DraleRio.Core.Localizer;
 using System.Windows;
 using System.Windows.Threading;
 

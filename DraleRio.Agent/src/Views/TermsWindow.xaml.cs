@@ -5,8 +5,8 @@
  */
 using System.Windows;
 using DraleRio.Agent.Services;
+using DraleRio.Core;
 using DraleRio.Core.UI;
-using AL=DraleRio.Core.Localizer;
 
 namespace DraleRio.Agent.Views;
 
@@ -18,9 +18,9 @@ public partial class TermsWindow
     {
         InitializeComponent();
 
-        HeadingText.Text = AL.L(isUpdate ? "terms.updatedHeading" : "terms.heading");
-        IntroText.Text = AL.L(isUpdate ? "terms.updatedIntro" : "terms.intro");
-        VersionText.Text = AL.L("terms.version", TermsOfService.CurrentVersion);
+        HeadingText.Text = Localizer.L(isUpdate ? "terms.updatedHeading" : "terms.heading");
+        IntroText.Text = Localizer.L(isUpdate ? "terms.updatedIntro" : "terms.intro");
+        VersionText.Text = Localizer.L("terms.version", TermsOfService.CurrentVersion);
 
         ResizableWindow.Enable(this, minWidth: 460);
         MinHeight = 400;

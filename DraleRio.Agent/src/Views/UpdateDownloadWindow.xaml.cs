@@ -6,11 +6,11 @@
  * other way reports a cancel, and a guard flag keeps that from replacing an answer already given.
  */
 using System.Windows;
+using DraleRio.Core;
 using NetSparkleUpdater.Enums;
 using NetSparkleUpdater.Events;
 using NetSparkleUpdater.Interfaces;
 using Wpf.Ui.Controls;
-using AL = DraleRio.Core.Localizer;
 
 namespace DraleRio.Agent.Views
 {
@@ -34,7 +34,7 @@ namespace DraleRio.Agent.Views
         {
             InitializeComponent();
 
-            ActionButton.Content = AL.L("button.cancel");
+            ActionButton.Content = Localizer.L("button.cancel");
 
             Loaded += (_, _) => BringToFront();
             // A forced close (the window's own close button) is a cancel.
@@ -59,7 +59,7 @@ namespace DraleRio.Agent.Views
             // The first progress report switches the bar from indeterminate to a real percentage.
             Progress.IsIndeterminate = false;
             Progress.Value = e.ProgressPercentage;
-            StatusText.Text = AL.L("update.downloading.progress", HumanBytes(e.BytesReceived), HumanBytes(e.TotalBytesToReceive));
+            StatusText.Text = Localizer.L("update.downloading.progress", HumanBytes(e.BytesReceived), HumanBytes(e.TotalBytesToReceive));
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace DraleRio.Agent.Views
 
             if (isDownloadedFileValid)
             {
-                ActionButton.Content = AL.L("update.install");
+                ActionButton.Content = Localizer.L("update.install");
                 ActionButton.Appearance = ControlAppearance.Primary;
             }
             else
@@ -82,7 +82,7 @@ namespace DraleRio.Agent.Views
                 // cancel.
                 _didDownloadFail = true;
                 ActionButton.Visibility = Visibility.Collapsed;
-                ShowError(AL.L("update.error.signature"));
+                ShowError(Localizer.L("update.error.signature"));
             }
         }
 
