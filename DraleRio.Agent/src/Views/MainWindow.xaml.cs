@@ -15,8 +15,6 @@ using DraleRio.Core;
 using DraleRio.Core.Security;
 using DraleRio.Core.UI;
 
-#pragma warning restore CS8622
-
 namespace DraleRio.Agent.Views;
 
 public partial class MainWindow

@@ -10,8 +10,6 @@ using DraleRio.Agent.Services;
 using DraleRio.Core;
 using Wpf.Ui.Controls;
 
-#pragma warning restore CS8622
-
 namespace DraleRio.Agent.Views;
 
 /// <summary>

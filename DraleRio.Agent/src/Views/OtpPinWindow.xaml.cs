@@ -10,8 +10,6 @@ using DraleRio.Core;
 using DraleRio.Core.UI;
 using Wpf.Ui.Controls;
 
-#pragma warning restore CS8622
-
 namespace DraleRio.Agent.Views;
 
 public partial class OtpPinWindow
