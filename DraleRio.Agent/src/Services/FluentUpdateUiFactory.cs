@@ -22,7 +22,7 @@ public sealed class FluentUpdateUiFactory(UpdateGate? gate = null) : UIFactory
     /// A missing gate counts as not required, and the flag is read only when the window is built,
     /// so a later change to the gate leaves an open prompt unchanged.
     /// </summary>
-    public override IUpdateAvailable CreateUpdateAvailableWindow(System.Collections.Generic.List<AppCastItem> updates,
+    public override IUpdateAvailable CreateUpdateAvailableWindow(List<AppCastItem> updates,
         ISignatureVerifier signatureVerifier, string currentVersion = "", string appName = "the application",
         bool isUpdateAlreadyDownloaded = false)
     {

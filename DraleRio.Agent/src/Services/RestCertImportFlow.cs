@@ -31,7 +31,7 @@ internal static class RestCertImportFlow
     ///
     /// <paramref name="helloProbe"/> decides whether the stay-signed-in question is asked at all.
     /// </summary>
-    public static async System.Threading.Tasks.Task RunAsync(
+    public static async Task RunAsync(
         RestCertImportViewModel vm,
         System.Windows.Window owner,
         IPinVault helloProbe,
@@ -87,7 +87,7 @@ internal static class RestCertImportFlow
         await SignInWithBrowserAsync(vm, owner, showError);
     }
 
-    private static async System.Threading.Tasks.Task PickAsync(
+    private static async Task PickAsync(
         RestCertImportViewModel vm,
         System.Windows.Window owner,
         IReadOnlyList<RestCredentialItem> items,
@@ -119,7 +119,7 @@ internal static class RestCertImportFlow
     /// </summary>
     private static RestCertImportViewModel? _signingIn;
 
-    private static async System.Threading.Tasks.Task SignInWithBrowserAsync(RestCertImportViewModel vm, System.Windows.Window owner, Action<string> showError)
+    private static async Task SignInWithBrowserAsync(RestCertImportViewModel vm, System.Windows.Window owner, Action<string> showError)
     {
         // Cleared in finally, so a sign-in that fails or throws does not make later runs reopen a
         // stale authorization page.
@@ -171,7 +171,7 @@ internal static class RestCertImportFlow
     /// Asks whether the session should be kept past this run. The question is only offered when Windows
     /// Hello is available to gate the stored session; otherwise the session is kept for this run only.
     /// </summary>
-    private static async System.Threading.Tasks.Task<SessionPersistence> AskStaySignedInAsync(System.Windows.Window owner, IPinVault? helloProbe)
+    private static async Task<SessionPersistence> AskStaySignedInAsync(System.Windows.Window owner, IPinVault? helloProbe)
     {
         bool hello;
         try

@@ -79,7 +79,7 @@ namespace DraleRio.Agent.Services
                 // Trim removes stray whitespace or a trailing newline, so the hashed input stays
                 // the same across runs.
                 if (File.Exists(path)) return File.ReadAllText(path).Trim();
-                var id = System.Guid.NewGuid().ToString();
+                var id = Guid.NewGuid().ToString();
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 File.WriteAllText(path, id);
                 return id;

@@ -139,7 +139,7 @@ public sealed class RestCredentialItem
         // Splits the string into two-character groups joined by colons, e.g. "0A1B2C" becomes
         // "0A:1B:2C".
         if (string.IsNullOrEmpty(hex)) return "";
-        var pairs = System.Linq.Enumerable.Range(0, hex.Length / 2)
+        var pairs = Enumerable.Range(0, hex.Length / 2)
             .Select(i => hex.Substring(i * 2, 2));
         return string.Join(":", pairs);
     }

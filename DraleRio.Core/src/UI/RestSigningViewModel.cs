@@ -22,7 +22,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     /// </summary>
     public string CooldownText => Localizer.L(
         "rest.sign.cooldown",
-        System.TimeSpan.FromSeconds(CooldownRemainingSeconds).ToString(@"m\:ss"));
+        TimeSpan.FromSeconds(CooldownRemainingSeconds).ToString(@"m\:ss"));
 
     /// <summary>
     /// The resend button's text: the cooldown while it runs, then the offer to send a new code.
@@ -45,7 +45,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     public string DigestText => Localizer.L(
         "otp.digest",
         DigestAlgName,
-        System.Convert.ToHexString(_hashBytes));
+        Convert.ToHexString(_hashBytes));
 
     /// <summary>
     /// The algorithm is inferred from the digest length alone, not from _hashOid. For example, 32
@@ -81,17 +81,17 @@ public sealed class RestSigningViewModel : ViewModelBase
     }
 
     /// Margin below which the session window no longer counts as fresh.
-    public static readonly System.TimeSpan SessionMargin = System.TimeSpan.FromSeconds(30);
+    public static readonly TimeSpan SessionMargin = TimeSpan.FromSeconds(30);
 
     /// How long the browser sign-in may take.
-    public static readonly System.TimeSpan ConfirmSignInTimeout = System.TimeSpan.FromMinutes(5);
+    public static readonly TimeSpan ConfirmSignInTimeout = TimeSpan.FromMinutes(5);
 
-    private readonly DraleRio.Core.Rest.RestService _rest;
+    private readonly RestService _rest;
     private readonly string _credentialId;
     private readonly byte[] _hashBytes;     // the raw digest, used for issuing the signature
     private readonly string _hashOid;        // OID of the digest algorithm
-    private readonly DraleRio.Core.Ipc.IpcCallerInfo? _caller;
-    private readonly System.Func<System.DateTimeOffset> _now;
+    private readonly IpcCallerInfo? _caller;
+    private readonly Func<DateTimeOffset> _now;
     /// <summary>
     /// Also cleared after a failed authorization, and not sent at all on a PIN-alone session
     /// attempt.
@@ -112,20 +112,20 @@ public sealed class RestSigningViewModel : ViewModelBase
     /// for all session and cooldown comparisons, which lets tests control time.
     /// </summary>
     public RestSigningViewModel(RestService rest, string credentialId, string container,
-        byte[] hashBytes, string hashOid, DraleRio.Core.Ipc.IpcCallerInfo? caller = null, System.Func<System.DateTimeOffset>? now = null, string? displayName = null,
+        byte[] hashBytes, string hashOid, IpcCallerInfo? caller = null, Func<DateTimeOffset>? now = null, string? displayName = null,
         ISigningUnlocker? unlocker = null, string? sessionEmail = null,
-        System.Action<string>? log = null)
+        Action<string>? log = null)
     {
         _log = log;
         _sessionEmail = sessionEmail;
         _unlocker = unlocker;
-        _rest = rest ?? throw new System.ArgumentNullException(nameof(rest));
-        _credentialId = credentialId ?? throw new System.ArgumentNullException(nameof(credentialId));
-        Container = container ?? throw new System.ArgumentNullException(nameof(container));
-        _hashBytes = hashBytes ?? throw new System.ArgumentNullException(nameof(hashBytes));
-        _hashOid = hashOid ?? throw new System.ArgumentNullException(nameof(hashOid));
+        _rest = rest ?? throw new ArgumentNullException(nameof(rest));
+        _credentialId = credentialId ?? throw new ArgumentNullException(nameof(credentialId));
+        Container = container ?? throw new ArgumentNullException(nameof(container));
+        _hashBytes = hashBytes ?? throw new ArgumentNullException(nameof(hashBytes));
+        _hashOid = hashOid ?? throw new ArgumentNullException(nameof(hashOid));
         _caller = caller;
-        _now = now ?? (static () => System.DateTimeOffset.UtcNow);
+        _now = now ?? (static () => DateTimeOffset.UtcNow);
         _displayName = displayName;
     }
 
@@ -135,7 +135,7 @@ public sealed class RestSigningViewModel : ViewModelBase
         try { _log?.Invoke(message); } catch { }
     }
 
-    private readonly System.Action<string>? _log;
+    private readonly Action<string>? _log;
     private readonly ISigningUnlocker? _unlocker;
 
     private string _pin = "";
@@ -145,9 +145,9 @@ public sealed class RestSigningViewModel : ViewModelBase
     /// Starts true, so the SMS path is offered until a loaded policy says otherwise.
     /// </summary>
     private bool _showSms = true;
-    private System.DateTimeOffset? _smsRequestedAt;   // null until an SMS code has been requested
+    private DateTimeOffset? _smsRequestedAt;   // null until an SMS code has been requested
     private bool _policyLoaded;
-    private System.Threading.Tasks.Task? _initTask;
+    private Task? _initTask;
 
     /// <summary>
     /// Changing the step raises the derived properties and refreshes the session state, because the
@@ -170,7 +170,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     public bool IsConfirmingSignIn { get => _isConfirmingSignIn; private set => SetProperty(ref _isConfirmingSignIn, value); }
     private bool _isConfirmingSignIn;
 
-    public event System.Action<System.Uri>? OpenBrowser;
+    public event Action<Uri>? OpenBrowser;
 
     /// Set once a PIN-only authorization was refused; from then on the session window is ignored.
     private bool _sessionDisabled;
@@ -178,7 +178,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     /// Null when the policy was never loaded or reported no window; then the session is neither
     /// fresh nor stale.
     /// </summary>
-    private System.DateTimeOffset? _sessionValidUntil;
+    private DateTimeOffset? _sessionValidUntil;
 
     private void RefreshSessionState()
     {
@@ -202,7 +202,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     /// </summary>
     public bool CanConfirmSignIn => !IsBusy && ShowConfirmOffer;
 
-    public System.DateTimeOffset? SmsRequestedAt { get => _smsRequestedAt; private set { if (SetProperty(ref _smsRequestedAt, value)) RaiseMany(nameof(CanRequestSms), nameof(CanAuthorize), nameof(CooldownRemainingSeconds)); } }
+    public DateTimeOffset? SmsRequestedAt { get => _smsRequestedAt; private set { if (SetProperty(ref _smsRequestedAt, value)) RaiseMany(nameof(CanRequestSms), nameof(CanAuthorize), nameof(CooldownRemainingSeconds)); } }
 
     /// Remaining cooldown before another SMS code can be requested, in whole seconds.
     public int CooldownRemainingSeconds
@@ -213,7 +213,7 @@ public sealed class RestSigningViewModel : ViewModelBase
             // Example: requested 100.4 s ago gives Ceiling(300 - 100.4) = 200; after 300 s or more
             // the result is clamped to 0.
             var elapsed = (_now() - at).TotalSeconds;
-            var remaining = (int)System.Math.Ceiling(SmsCooldownSeconds - elapsed);
+            var remaining = (int)Math.Ceiling(SmsCooldownSeconds - elapsed);
             return remaining > 0 ? remaining : 0;
         }
     }
@@ -253,7 +253,7 @@ public sealed class RestSigningViewModel : ViewModelBase
 
     public event EventHandler? Completed;
 
-    private async System.Threading.Tasks.Task LoadPolicyAsync(System.Threading.CancellationToken ct)
+    private async Task LoadPolicyAsync(CancellationToken ct)
     {
         // Set before the request, so a call that then fails still leaves it set.
         _policyLoaded = true;
@@ -277,7 +277,7 @@ public sealed class RestSigningViewModel : ViewModelBase
                 $"parsed={info.SessionSecondFactorValidUntil?.ToString("O") ?? "<null>"} " +
                 $"now={_now():O} mode={ModeForLog}");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // On failure the SMS step stays available.
             Log($"credentials/info failed, keeping the SMS step: {ex.GetType().Name}: {ex.Message}");
@@ -291,14 +291,14 @@ public sealed class RestSigningViewModel : ViewModelBase
         : "pin+code";
 
     /// Can be called whenever; only the first call does anything.
-    public System.Threading.Tasks.Task InitializeAsync(System.Threading.CancellationToken ct = default)
+    public Task InitializeAsync(CancellationToken ct = default)
         => _initTask ??= InitializeCoreAsync(ct);
 
     /// <summary>
     /// The result is cached in _initTask. If the first call happens while the session is locked,
     /// this instance never loads the policy: ShowSms stays true and no window is known.
     /// </summary>
-    private async System.Threading.Tasks.Task InitializeCoreAsync(System.Threading.CancellationToken ct)
+    private async Task InitializeCoreAsync(CancellationToken ct)
     {
         // While the session is locked the policy isn't loaded.
         if (_unlocker?.SessionLocked != true)
@@ -307,7 +307,7 @@ public sealed class RestSigningViewModel : ViewModelBase
 
     private bool _staleOfferShown;
 
-    public async System.Threading.Tasks.Task RequestSmsAsync(System.Threading.CancellationToken ct = default)
+    public async Task RequestSmsAsync(CancellationToken ct = default)
     {
         // Only RestException is caught below; other exceptions propagate after finally clears
         // IsBusy.
@@ -332,13 +332,13 @@ public sealed class RestSigningViewModel : ViewModelBase
                || (string.Equals(ex.Code, "invalid_request", StringComparison.OrdinalIgnoreCase)
                    && ex.Description?.Contains("OTP", StringComparison.OrdinalIgnoreCase) == true));
 
-    public async System.Threading.Tasks.Task ConfirmSignInAsync(System.Threading.CancellationToken ct = default)
+    public async Task ConfirmSignInAsync(CancellationToken ct = default)
     {
         if (!CanConfirmSignIn) return;
 
         // Linked to the caller's token so that either the caller or CancelConfirmSignIn can stop
         // the sign-in.
-        var cts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         _stepUpCts = cts;
         var token = cts.Token;
         var stillNeeded = false;
@@ -400,7 +400,7 @@ public sealed class RestSigningViewModel : ViewModelBase
         }
     }
 
-    private System.Threading.CancellationTokenSource? _stepUpCts;
+    private CancellationTokenSource? _stepUpCts;
 
     public void CancelConfirmSignIn() { try { _stepUpCts?.Cancel(); } catch (ObjectDisposedException) { } }
 
@@ -415,7 +415,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     }
 
     /// <summary>Cancelled by <see cref="Cancel"/>; stops an authorization in flight.</summary>
-    private readonly System.Threading.CancellationTokenSource _cancelCts = new();
+    private readonly CancellationTokenSource _cancelCts = new();
 
     /// <summary>
     /// Works even while busy: it cancels any browser sign-in and authorization, then marks the
@@ -436,7 +436,7 @@ public sealed class RestSigningViewModel : ViewModelBase
     /// is loaded if the lock kept it back; then a PIN-only credential or a fresh session window
     /// signs with the PIN alone, and otherwise an SMS code is requested and the Code step shown.
     /// </summary>
-    public async System.Threading.Tasks.Task ContinueAsync(System.Threading.CancellationToken ct = default)
+    public async Task ContinueAsync(CancellationToken ct = default)
     {
         if (!CanContinue) return;
         ErrorMessage = "";
@@ -468,7 +468,7 @@ public sealed class RestSigningViewModel : ViewModelBase
         if (SmsRequestedAt is not null) Step = RestSigningStep.Code;
     }
 
-    public async System.Threading.Tasks.Task AuthorizeAsync(System.Threading.CancellationToken ct = default)
+    public async Task AuthorizeAsync(CancellationToken ct = default)
     {
         if (!CanAuthorize) return;
         // Trimmed once and used for every check and for the authorize call.
@@ -490,7 +490,7 @@ public sealed class RestSigningViewModel : ViewModelBase
 
         IsBusy = true; ErrorMessage = "";
         // Linked to Cancel, so a cancelled dialog neither signs nor completes a second time.
-        using var cancel = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct, _cancelCts.Token);
+        using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct, _cancelCts.Token);
         try
         {
             var hash = Convert.ToBase64String(_hashBytes);
