@@ -89,12 +89,12 @@ public sealed class AgentHost : IDisposable
 
         // The handler answers pipe requests from the certificate store and coordinator, and
         // consults the update gate.
-        var server = new AgentIpcHandler(Store, coordinator, updateGate);
+        var handler = new AgentIpcHandler(Store, coordinator, updateGate);
         var log = Loggers.CreateLogger<IpcPipeServer>();
         System.Func<string, System.IO.Pipes.NamedPipeServerStream> pipeFactory =
             SecurePipeServerFactory.Create;
         // Per-connection errors are only logged as warnings and do not end the server loop.
-        _ipcServer = new IpcPipeServer(server, onError: ex =>
+        _ipcServer = new IpcPipeServer(handler, onError: ex =>
             log.LogWarning(ex, "IPC connection error"), pipeName: "DorvaRo", pipeFactory: pipeFactory);
         // Listening begins during construction, so the host must be disposed to stop it.
         _ipcServerTask = _ipcServer.RunAsync(_cts.Token);

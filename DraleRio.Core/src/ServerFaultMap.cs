@@ -65,7 +65,7 @@ public static class ServerFaultMap
     /// Self-contained faults. The anchor is a whole fixed sentence, matched positionally:
     /// it must <em>start</em> the normalized fault.
     /// </summary>
-    static readonly SelfContained[] SelfContaineds =
+    static readonly SelfContained[] SelfContainedFaults =
     [
         new("error.fault.md5NotSupported", Normalize("Algoritmul MD5 nu este suportat")),
         new("error.fault.appTokenRejected", Normalize("Autentificarea a esuat")),
@@ -104,7 +104,7 @@ public static class ServerFaultMap
         // Anchors are tried before wrappers and rules, so "Autentificarea a esuat" yields
         // appTokenRejected even though the invalidCredentials rule for autentificare plus esuat
         // would also match it.
-        foreach (SelfContained anchor in SelfContaineds)
+        foreach (SelfContained anchor in SelfContainedFaults)
             if (norm.StartsWith(anchor.Anchor, StringComparison.Ordinal))
                 return Localizer.L(anchor.Key);
 
@@ -184,7 +184,7 @@ public static class ServerFaultMap
 
     sealed record Rule(string Key, string[] Keywords);
 
-    /// <summary>Normalized, anchored from position 0 — see <see cref="SelfContaineds"/>.</summary>
+    /// <summary>Normalized, anchored from position 0 — see <see cref="SelfContainedFaults"/>.</summary>
     sealed record SelfContained(string Key, string Anchor);
 
     /// <summary>

@@ -356,7 +356,7 @@ public sealed class OtpPinViewModel : ViewModelBase
             // Signature already set.
             Completed?.Invoke(this, EventArgs.Empty);
         }
-        catch (SoapException exCheck)
+        catch (SoapException ex)
         {
             // A stored OTP can have expired server-side: return to SMS+OTP mode with the reason.
             if (UsingPersistentOtp)
@@ -367,12 +367,12 @@ public sealed class OtpPinViewModel : ViewModelBase
                 // No SMS was requested while in quick-sign mode, so after leaving it authorize
                 // stays disabled until one is.
                 ExitPersistentMode();
-                ErrorMessage = Localizer.L("otp.error.quickExpired", exCheck.Message);
+                ErrorMessage = Localizer.L("otp.error.quickExpired", ex.Message);
                 return;
             }
             // In the normal flow the typed code and the cooldown are kept, so the user can correct
             // the code and retry.
-            ErrorMessage = exCheck.Message;
+            ErrorMessage = ex.Message;
         }
         catch (OperationCanceledException) when (_cancelCts.IsCancellationRequested) { }
         finally { IsBusy = false; }

@@ -106,11 +106,11 @@ public sealed class RestCredentialItem
             // A missing simple name becomes an empty string, which later makes Container fall back
             // to HolderId.
             var cn = cert.GetNameInfo(X509NameType.SimpleName, forIssuer: false) ?? "";
-            var hid = ExtractRdn(cert, "2.5.4.5"); // serialNumber
+            var holderId = ExtractRdn(cert, "2.5.4.5"); // serialNumber
             // X509Certificate2.SerialNumber is a hex string; ColonHex only regroups it for
             // display.
             var serial = ColonHex(cert.SerialNumber);
-            return new RestCredentialItem(info, der, cn, hid, serial, cert.NotAfter);
+            return new RestCredentialItem(info, der, cn, holderId, serial, cert.NotAfter);
         }
     }
 

@@ -499,9 +499,9 @@ public sealed class RestSigningViewModel : ViewModelBase
 
             // A session attempt sends no challenge, so the server decides from the PIN and its
             // session window alone.
-            var sigId = await _rest.AuthorizeAsync(_credentialId, new[] { hash }, _hashOid, Pin, otp,
+            var sad = await _rest.AuthorizeAsync(_credentialId, new[] { hash }, _hashOid, Pin, otp,
                 sessionAttempt ? null : _challenge, 1, cancel.Token).ConfigureAwait(true);
-            var sigs = await _rest.SignHashAsync(_credentialId, sigId, new[] { hash }, _hashOid, signAlgo, cancel.Token).ConfigureAwait(true);
+            var sigs = await _rest.SignHashAsync(_credentialId, sad, new[] { hash }, _hashOid, signAlgo, cancel.Token).ConfigureAwait(true);
             // The first returned signature is kept; an empty list is treated as an error.
             Signature = sigs.FirstOrDefault() ?? throw RestException.Parse("signatures/signHash (empty)");
             Log("signed");
