@@ -91,11 +91,9 @@ public sealed class AgentHost : IDisposable
         // consults the update gate.
         var handler = new AgentIpcHandler(Store, coordinator, updateGate);
         var log = Loggers.CreateLogger<IpcPipeServer>();
-        System.Func<string, System.IO.Pipes.NamedPipeServerStream> pipeFactory =
-            SecurePipeServerFactory.Create;
         // Per-connection errors are only logged as warnings and do not end the server loop.
         _ipcServer = new IpcPipeServer(handler, onError: ex =>
-            log.LogWarning(ex, "IPC connection error"), pipeName: "DorvaRo", pipeFactory: pipeFactory);
+            log.LogWarning(ex, "IPC connection error"), pipeName: "DorvaRo", pipeFactory: SecurePipeServerFactory.Create);
         // Listening begins during construction, so the host must be disposed to stop it.
         _ipcServerTask = _ipcServer.RunAsync(_cts.Token);
     }

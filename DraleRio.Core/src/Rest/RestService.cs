@@ -182,8 +182,7 @@ public sealed class RestService
         if (!string.IsNullOrEmpty(loginHint)) query["login_hint"] = loginHint!;
         // Each key and value is percent-escaped separately, and AuthorizeEndpoint carries no query
         // of its own, so appending '?' plus this string forms a valid URL.
-        var q = UrlEncode(query);
-        return new Uri($"{AuthorizeEndpoint}?{q}");
+        return new Uri($"{AuthorizeEndpoint}?{UrlEncode(query)}");
     }
 
     /// <summary>

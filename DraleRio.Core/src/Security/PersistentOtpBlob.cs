@@ -92,7 +92,7 @@ public static class PersistentOtpBlob
         // matches what was sealed.
         if (blob is null || blob.Length < HeaderLen || blob[0] != Version) return null;
         return DateTimeOffset.FromUnixTimeSeconds(
-            BinaryPrimitives.ReadInt64LittleEndian(((ReadOnlySpan<byte>)blob).Slice(ExpiryOff, 8)));
+            BinaryPrimitives.ReadInt64LittleEndian(blob.AsSpan(ExpiryOff, 8)));
     }
 
     /// <summary>Returns the decrypted OTP, or null if the blob is malformed or the PIN is wrong (tag mismatch).</summary>

@@ -198,8 +198,7 @@ public sealed class OtpPinViewModel : ViewModelBase
     public bool CanAuthorize =>
         !IsBusy && !string.IsNullOrWhiteSpace(Pin) &&
         (UsingPersistentOtp
-            ? true
-            : Otp.Length == 6 && Otp.All(char.IsDigit) && _smsRequestedAt is not null);
+            || Otp.Length == 6 && Otp.All(char.IsDigit) && _smsRequestedAt is not null);
 
     /// <summary>Result: the signature, set after a successful SignHashBytes.</summary>
     public byte[]? Signature { get; private set; }
@@ -231,8 +230,7 @@ public sealed class OtpPinViewModel : ViewModelBase
         // The store is asked once, at construction, whether a remembered code for this container
         // is still valid now. A null expiry, or no store at all, leaves the dialog in SMS+OTP
         // mode.
-        DateTimeOffset? persistentExpiry = _otpStore?.Expiry(Container, _now());
-        if (persistentExpiry is { } expiry)
+        if (_otpStore?.Expiry(Container, _now()) is { } expiry)
         {
             // The backing fields are set directly, so no change notifications are raised during
             // construction.
@@ -331,10 +329,9 @@ public sealed class OtpPinViewModel : ViewModelBase
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(ct, _cancelCts.Token);
         try
         {
-            byte[] signature = await _soap
+            Signature = await _soap
                 .SignHashRawAsync(Username, Pin, otp, _hashBytes, _hashOid, cancel.Token)
                 .ConfigureAwait(true);
-            Signature = signature;
             // Only a fresh (non-quick) authorization can opt into persistence. Persisting the OTP is
             // best-effort: a SOAP refusal is ignored, the signature still succeeds. If the server
             // accepted, the OTP is remembered locally for the same lifetime.

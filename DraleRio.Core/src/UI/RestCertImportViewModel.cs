@@ -100,12 +100,9 @@ public sealed class RestCertImportViewModel : ViewModelBase
                 SignInTimeout,
                 null,
                 ct).ConfigureAwait(true);
-            string code = signIn.Code;
-            string codeVerifier = signIn.CodeVerifier;
-
             // The redirect URI must match the one the browser sign-in used.
             (string email, string refreshToken) = await _rest.ExchangeAuthorizationCodeAsync(
-                code, LoopbackOAuthListener.RedirectUri, codeVerifier, ct).ConfigureAwait(true);
+                signIn.Code, LoopbackOAuthListener.RedirectUri, signIn.CodeVerifier, ct).ConfigureAwait(true);
             // Stored before listing so ChooseAsync and KeepSessionAsync can use them.
             _email = email;
             _refreshToken = refreshToken;
@@ -243,7 +240,7 @@ public sealed class RestCertImportViewModel : ViewModelBase
         {
             var fresh = await FetchCredentialsAsync(ct).ConfigureAwait(true);
             // An unreachable portal yields an empty list, the same as having no stored session.
-            return fresh ?? (IReadOnlyList<RestCredentialItem>)Array.Empty<RestCredentialItem>();
+            return fresh ?? Array.Empty<RestCredentialItem>();
         }
         finally { IsBusy = false; }
     }
