@@ -225,7 +225,7 @@ internal sealed class CredentialManagerRemoteSessionStore : IRemoteSessionStore
         catch (Exception) { CryptographicOperations.ZeroMemory(key); return false; } // wrong user/key
         // The decoded bytes are zeroed once the string is built; the string itself is immutable
         // and can't be zeroed.
-        var tok = Encoding.UTF8.GetString(token);
+        var refreshToken = Encoding.UTF8.GetString(token);
         CryptographicOperations.ZeroMemory(token);
         lock (_gate)
         {
@@ -240,7 +240,7 @@ internal sealed class CredentialManagerRemoteSessionStore : IRemoteSessionStore
             _helloKey = key; // keep the key: persistence stays Hello with a re-sealed token
             // Only memory changes here, because the stored sealed form already holds this same
             // token and needs no rewrite.
-            _session = _session with { RefreshToken = tok };
+            _session = _session with { RefreshToken = refreshToken };
             _locked = false;
             return true;
         }
@@ -279,20 +279,20 @@ internal sealed class CredentialManagerRemoteSessionStore : IRemoteSessionStore
         var s = _session;
         if (s is null) return;
         // An empty token is stored as null, so empty and missing tokens read back the same way.
-        var rt = string.IsNullOrEmpty(s.RefreshToken) ? null : s.RefreshToken;
+        var refreshToken = string.IsNullOrEmpty(s.RefreshToken) ? null : s.RefreshToken;
         switch (_persistence)
         {
             case SessionPersistence.Hello:
             {
                 if (_helloKey is null) return; // no key to seal with
                 string? sealedB64 = null;
-                if (rt is not null)
+                if (refreshToken is not null)
                 {
-                    var pt = Encoding.UTF8.GetBytes(rt);
+                    var plaintext = Encoding.UTF8.GetBytes(refreshToken);
                     // The plaintext bytes are zeroed after sealing; only the base64 of the sealed
                     // output is written.
-                    sealedB64 = Convert.ToBase64String(WindowsHelloPinVault.Seal(_helloKey, pt));
-                    CryptographicOperations.ZeroMemory(pt);
+                    sealedB64 = Convert.ToBase64String(WindowsHelloPinVault.Seal(_helloKey, plaintext));
+                    CryptographicOperations.ZeroMemory(plaintext);
                 }
                 // The certificate goes to the companion file; Certificate stays null in the JSON
                 // and is left out by its JsonIgnore.
@@ -304,7 +304,7 @@ internal sealed class CredentialManagerRemoteSessionStore : IRemoteSessionStore
             case SessionPersistence.Full:
                 WriteCertFile(s.CertificateDer);
                 Write(new Dto { Email = s.Email, CredentialID = s.CredentialID,
-                                RefreshToken = rt });
+                                RefreshToken = refreshToken });
                 break;
         }
     }

@@ -41,14 +41,14 @@ public sealed class FluentUpdateUiFactory(UpdateGate? gate = null) : UIFactory
     /// <summary>Brings the open update window to the front; false when none is visible.</summary>
     public bool BringOpenWindowToFront()
     {
-        var w = _open;
+        var window = _open;
         // A window that is hidden but not closed stays tracked and makes this return false.
-        if (w == null || !w.IsVisible) return false;
-        w.Activate();
+        if (window == null || !window.IsVisible) return false;
+        window.Activate();
         // Switching Topmost on and then off raises the window above the others without leaving it
         // pinned on top.
-        w.Topmost = true;
-        w.Topmost = false;
+        window.Topmost = true;
+        window.Topmost = false;
         return true;
     }
 
